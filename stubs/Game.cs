@@ -210,12 +210,12 @@ public class HitData
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
 
-public class StatusEffect
+public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public int NameHash() => m_name.GetStableHashCode();
 }
-public class SE_Stats : StatusEffect { public float m_healthPerTick; }
+public class SE_Stats : StatusEffect { public float m_healthPerTick, m_healthOverTime, m_healthUpFront; }
 public class SE_Burning : SE_Stats { }
 public class SE_Poison : SE_Stats { }
 
@@ -267,6 +267,7 @@ public class Character : MonoBehaviour
     public bool IsBoss() => m_boss;
     public bool IsSwimming() => transform.position.y < -1f;
     public bool IsOnGround() => transform.position.y < 0.1f;
+    public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
     public bool InLava() => false;
     public bool IsStaggering() => false;
     public bool InAttack() => Time.time - m_lastAttack < 0.5f;
@@ -761,5 +762,80 @@ public class Game : MonoBehaviour
     {
         instance = this;
         if (ZRoutedRpc.instance == null) ZRoutedRpc.instance = new ZRoutedRpc();
+    }
+}
+
+/// <summary>
+/// Health bars over the characters near the local player. Each frame UpdateHuds asks TestShow for
+/// every character, makes a hud for each one shown (bars with an Image child and a name Text under
+/// one root) and drops the rest.
+/// </summary>
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+    public float m_maxShowDistance = 30f;
+    public class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public Component m_healthFast, m_healthSlow, m_healthFastFriendly, m_healthSlowFriendly;
+        public Component m_name;
+    }
+    Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+    public HudData GetHud(Character c) => m_huds.TryGetValue(c, out HudData h) ? h : null;
+    void Awake() { instance = this; }
+    void LateUpdate() { UpdateHuds(Player.m_localPlayer, Time.deltaTime); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    bool TestShow(Character c, bool isVisible)
+    {
+        Player p = Player.m_localPlayer;
+        return p != null && c != p && !c.IsDead() && isVisible
+            && Vector3.Distance(c.transform.position, p.transform.position) <= m_maxShowDistance;
+    }
+
+    static Component Bar(Transform parent, string name, float y)
+    {
+        GameObject bar = new GameObject(name, typeof(RectTransform));
+        bar.transform.SetParent(parent);
+        bar.transform.position = parent.position + new Vector3(0f, y, 0f);
+        GameObject img = new GameObject("bar", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        img.transform.SetParent(bar.transform);
+        img.transform.position = bar.transform.position;
+        return bar.transform;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void UpdateHuds(Player player, float dt)
+    {
+        foreach (Character c in Character.GetAllCharacters().ToArray())
+        {
+            if (c == null) continue;
+            bool show = TestShow(c, true);
+            if (!show) { if (m_huds.TryGetValue(c, out HudData old)) { Destroy(old.m_gui); m_huds.Remove(c); } continue; }
+            if (!m_huds.TryGetValue(c, out HudData h))
+            {
+                h = new HudData { m_character = c, m_gui = new GameObject("hud", typeof(RectTransform)) };
+                h.m_gui.transform.SetParent(transform);
+                bool friendly = c.IsTamed();
+                h.m_healthFast = Bar(h.m_gui.transform, "Health/health_fast", 0f);
+                h.m_healthSlow = Bar(h.m_gui.transform, "Health/health_slow", 0f);
+                if (friendly)
+                {
+                    h.m_healthFastFriendly = Bar(h.m_gui.transform, "Health/health_fast_friendly", 0f);
+                    h.m_healthSlowFriendly = Bar(h.m_gui.transform, "Health/health_slow_friendly", 0f);
+                    h.m_healthFast.gameObject.SetActive(false);
+                    h.m_healthSlow.gameObject.SetActive(false);
+                }
+                GameObject name = new GameObject("Name", typeof(RectTransform), typeof(UnityEngine.UI.Text));
+                name.transform.SetParent(h.m_gui.transform);
+                name.transform.position = h.m_gui.transform.position + new Vector3(0f, 20f, 0f);
+                h.m_name = name.GetComponent<UnityEngine.UI.Text>();
+                m_huds[c] = h;
+            }
+            ((UnityEngine.UI.Text)h.m_name).text = c.GetHoverName();
+        }
+        foreach (Character c in m_huds.Keys.ToArray())
+            if (c == null) { Destroy(m_huds[c].m_gui); m_huds.Remove(c); }
     }
 }

@@ -129,6 +129,8 @@ namespace UnityEngine
             Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
         public bool Contains(Vector3 p) => SqrDistance(p) <= 0f;
+        public void Expand(float amount) { extents += Vector3.one * (amount * 0.5f); }
+        public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     }
 
     public static class Mathf
@@ -201,6 +203,7 @@ namespace UnityEngine
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
+        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public static void Destroy(Object o)
         {
@@ -234,7 +237,9 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             GameObject src = original as GameObject ?? (original as Component).gameObject;
-            GameObject go = new GameObject(src.name + "(Clone)");
+            GameObject go = src.transform is RectTransform ? new GameObject(src.name + "(Clone)", typeof(RectTransform)) : new GameObject(src.name + "(Clone)");
+            if (src.transform is RectTransform srt) ((RectTransform)go.transform).sizeDelta = srt.sizeDelta;
+            go.transform.localScale = src.transform.localScale;
             go.SetParent(parent);
             go.transform.position = src.transform.position;
             go.transform.rotation = src.transform.rotation;
@@ -259,7 +264,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> All = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        public readonly Transform transform;
+        public Transform transform { get; private set; }
         public bool activeSelf = true;
         public int layer;
 
@@ -269,6 +274,21 @@ namespace UnityEngine
             transform = new Transform();
             Attach(transform);
             All.Add(this);
+        }
+
+        /// <summary>As in the engine, a RectTransform among the components replaces the plain Transform.</summary>
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components)
+            {
+                if (t == typeof(RectTransform))
+                {
+                    this.components.Remove(transform);
+                    transform = new RectTransform();
+                    Attach(transform);
+                }
+                else AddComponent(t);
+            }
         }
 
         public GameObject gameObject => this;
@@ -298,17 +318,25 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T);
+        public Component GetComponent(Type t) => components.FirstOrDefault(c => t.IsInstanceOfType(c));
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>()
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> r = new List<T>();
-            Collect(r);
+            GetComponentsInChildren(includeInactive, r);
             return r.ToArray();
         }
-        void Collect<T>(List<T> r)
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> r)
         {
+            r.Clear();
+            Collect(includeInactive, r);
+        }
+        void Collect<T>(bool includeInactive, List<T> r)
+        {
+            if (!includeInactive && !activeSelf) return;
             foreach (Component c in components) if (c is T t) r.Add(t);
-            foreach (Transform ch in transform.children) ch.gameObject.Collect(r);
+            foreach (Transform ch in transform.children) ch.gameObject.Collect(includeInactive, r);
         }
         public T GetComponentInParent<T>()
         {
@@ -328,6 +356,8 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> r) => gameObject.GetComponentsInChildren(includeInactive, r);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
@@ -338,6 +368,7 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
+        public Vector3 lossyScale => parent == null ? localScale : new Vector3(localScale.x * parent.lossyScale.x, localScale.y * parent.lossyScale.y, localScale.z * parent.lossyScale.z);
         public Vector3 localPosition
         {
             get => parent == null ? position : position - parent.position;
@@ -350,6 +381,23 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
         public void SetParent(Transform p) { parent?.children.Remove(this); parent = p; p?.children.Add(this); }
     }
+
+    /// <summary>A flat rectangle of sizeDelta, centred on its position and scaled like its transform.</summary>
+    public class RectTransform : Transform
+    {
+        public Vector2 sizeDelta = new Vector2(100f, 10f);
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            Vector3 s = lossyScale;
+            float hx = sizeDelta.x * 0.5f * s.x, hy = sizeDelta.y * 0.5f * s.y;
+            corners[0] = position + new Vector3(-hx, -hy, 0f);
+            corners[1] = position + new Vector3(-hx, hy, 0f);
+            corners[2] = position + new Vector3(hx, hy, 0f);
+            corners[3] = position + new Vector3(hx, -hy, 0f);
+        }
+    }
+
+    public class ScriptableObject : Object { }
 
     public class Behaviour : Component
     {
@@ -462,13 +510,37 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic;
-        public Vector3 velocity;
+        public bool detectCollisions = true;
+        public Vector3 linearVelocity, angularVelocity;
+        public RigidbodyConstraints constraints;
         public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void WakeUp() { }
     }
 
+    [Flags]
+    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
+
+    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public class AnimatorControllerParameter
+    {
+        public string name;
+        public AnimatorControllerParameterType type;
+    }
+
+    /// <summary>Keeps the parameters that the creature's controller declares; no pose is computed.</summary>
     public class Animator : Behaviour
     {
         public float speed = 1f;
+        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
+        readonly Dictionary<string, bool> _values = new Dictionary<string, bool>();
+        public bool GetBool(string n) => _values.TryGetValue(n, out bool v) && v;
+        public void SetBool(string n, bool v) { _values[n] = v; }
+        public void SetTrigger(string n) { _values[n] = true; }
+        public void ResetTrigger(string n) { _values[n] = false; }
+        /// <summary>Back to the default pose: every value cleared.</summary>
+        public void Rebind() { _values.Clear(); }
+        public void Update(float dt) { }
     }
 
     public struct LayerMask
@@ -595,5 +667,23 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static float volume = 1f;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    /// <summary>A coloured picture on the hud; nothing is drawn.</summary>
+    public class Image : Behaviour
+    {
+        public Color color { get; set; } = Color.white;
+    }
+
+    /// <summary>A text on the hud; nothing is drawn.</summary>
+    public class Text : Behaviour
+    {
+        public string text { get; set; } = "";
+        public int fontSize { get; set; } = 14;
+        public Color color { get; set; } = Color.white;
+        public bool resizeTextForBestFit { get; set; }
     }
 }
