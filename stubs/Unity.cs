@@ -205,6 +205,10 @@ namespace UnityEngine
         public override string ToString() => name;
         public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
+        internal static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
+        /// <summary>Destroyed by the frame loop once t seconds have passed.</summary>
+        public static void Destroy(Object o, float t) { Doomed.Add((o, Time.time + t)); }
+
         public static void Destroy(Object o)
         {
             if (o == null) return;
@@ -292,6 +296,7 @@ namespace UnityEngine
         }
 
         public GameObject gameObject => this;
+        public static GameObject Find(string name) => All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool on) { activeSelf = on; }
 
@@ -481,6 +486,8 @@ namespace UnityEngine
             Each(b => b.Call("Update"));
             Each(b => { foreach (Coroutine c in b.routines.ToArray()) b.Advance(c); });
             Each(b => b.Call("LateUpdate"));
+            foreach (var d in Object.Doomed.ToArray())
+                if (Time.time >= d.at) { Object.Doomed.Remove(d); Object.Destroy(d.obj); }
             GUI.drawn.Clear();
             Event.current = new Event { type = EventType.Repaint };
             Each(b => b.Call("OnGUI"));
@@ -657,11 +664,32 @@ namespace UnityEngine
 
     public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LeftShift = 304, LeftControl = 306, LeftAlt = 308 }
 
+    /// <summary>Samples kept in memory; nothing is played.</summary>
+    public class AudioClip : Object
+    {
+        float[] _data = new float[0];
+        public int samples, channels, frequency;
+        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            return true;
+        }
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
+            return true;
+        }
+    }
+
     public class AudioSource : Behaviour
     {
-        public float volume = 1f;
+        public AudioClip clip;
+        public float volume = 1f, spatialBlend;
         public bool isPlaying;
-        public void Play() { isPlaying = true; }
+        public void Play() { isPlaying = clip != null; }
     }
 
     public class AudioListener : Behaviour
