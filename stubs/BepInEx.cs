@@ -205,6 +205,10 @@ namespace BepInEx.Configuration
             }
         }
 
+        public ICollection<ConfigDefinition> Keys => _entries.Keys;
+        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
+        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             ConfigDefinition d = new ConfigDefinition(section, key);

@@ -425,7 +425,7 @@ public class BaseAI : MonoBehaviour
     protected GameObject m_follow;
     protected Vector3 m_patrolPoint;
     protected bool m_patrol;
-    bool m_alerted;
+    protected bool m_alerted;
     protected virtual void Awake() { m_character = GetComponent<Character>(); }
 
     /// <summary>Enemies are the characters of another side; tamed creatures side with the players.</summary>
@@ -525,9 +525,9 @@ public class MonsterAI : BaseAI
         {
             m_updateTargetTimer = 2f;
             Character e = FindEnemy();
-            if (e != null) m_targetCreature = e;
+            if (e != null) { m_targetCreature = e; m_alerted = true; }
         }
-        if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature))) m_targetCreature = null;
         if (m_targetCreature != null)
         {
             m_lastKnownTargetPos = m_targetCreature.transform.position;
