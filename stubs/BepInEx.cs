@@ -129,6 +129,7 @@ namespace BepInEx.Configuration
         public string GetSerializedValue()
         {
             object v = BoxedValue;
+            if (v is bool b) return b ? "true" : "false";
             return v is float f ? f.ToString(System.Globalization.CultureInfo.InvariantCulture) : v.ToString();
         }
 
