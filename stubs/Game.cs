@@ -537,7 +537,8 @@ public class MonsterAI : BaseAI
             if (MoveTo(dt, m_targetCreature.transform.position, reach + m_targetCreature.GetRadius(), true))
             {
                 LookTowards(m_targetCreature.transform.position - transform.position);
-                if (h != null && h.StartAttack(m_targetCreature, false))
+                // A creature strikes at most every 1.5 s; the swing itself lasts 0.5 s.
+                if (h != null && Time.time - h.m_lastAttack >= 1.5f && h.StartAttack(m_targetCreature, false))
                 {
                     HitData hit = new HitData();
                     hit.m_damage.m_slash = 5f * m_character.GetLevel();

@@ -1,0 +1,54 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace TameCompanions.Tests
+{
+    public class CombatTests
+    {
+        static Host Pack(out int wolf)
+        {
+            var host = new Host();
+            wolf = host.Spawn("Wolf", 0f, -2f);
+            host.Tame(wolf);
+            host.Interact(wolf);
+            return host;
+        }
+
+        [Fact]
+        public void CompanionAttacksWhatItsLeaderHit()
+        {
+            using (Host host = Pack(out int wolf))
+            {
+                int boar = host.Spawn("Boar", 0f, 31f);
+                host.At(boar).GetComponent<MonsterAI>().enabled = false;
+                host.Wait(1f);
+                MonsterAI ai = host.At(wolf).GetComponent<MonsterAI>();
+                Assert.Null(ai.GetTargetCreature());
+                host.Hit(0, boar, 1f);
+                host.Wait(0.5f);
+                Assert.Equal(host.At(boar), ai.GetTargetCreature());
+            }
+        }
+
+        [Fact]
+        public void TwoCompanionsOnOneTargetTakeSeparateSlots()
+        {
+            using (Host host = Pack(out int a))
+            {
+                int b = host.Spawn("Wolf", 0.5f, -3f);
+                host.Tame(b);
+                host.Interact(b);
+                int foe = host.Spawn("Lox", 0f, 8f);
+                host.At(foe).GetComponent<MonsterAI>().enabled = false;
+                host.Wait(1f);
+                host.Hit(0, foe, 1f);
+                host.Wait(6f);
+                Vector3 c = host.At(foe).transform.position;
+                Vector3 da = host.At(a).transform.position - c, db = host.At(b).transform.position - c;
+                float angle = Mathf.Abs(Mathf.DeltaAngle(Mathf.Atan2(da.z, da.x) * Mathf.Rad2Deg, Mathf.Atan2(db.z, db.x) * Mathf.Rad2Deg));
+                Assert.True(angle > 20f, "angle " + angle);
+            }
+        }
+    }
+}
