@@ -50,5 +50,49 @@ namespace TameCompanions.Tests
                 Assert.True(angle > 20f, "angle " + angle);
             }
         }
+
+        [Fact]
+        public void CompanionTurnsOnWhatAttackedItsLeader()
+        {
+            using (Host host = Pack(out int wolf))
+            {
+                int boar = host.Spawn("Boar", 0f, 30f), dwarf = host.Spawn("Greydwarf", 10f, 12.5f);
+                host.At(boar).GetComponent<MonsterAI>().enabled = false;
+                host.At(dwarf).GetComponent<MonsterAI>().enabled = false;
+                host.Wait(1f);
+                host.Hit(0, boar, 1f);
+                host.Wait(0.5f);
+                MonsterAI ai = host.At(wolf).GetComponent<MonsterAI>();
+                Assert.Equal(host.At(boar), ai.GetTargetCreature());
+                host.Wait(2f);
+                host.Hit(0, dwarf, 1f);
+                host.Hit(dwarf, 0, 1f);
+                host.Wait(0.5f);
+                Assert.Equal(host.At(dwarf), ai.GetTargetCreature());
+            }
+        }
+
+        [Fact]
+        public void LeashBoundsNewTargetsTighterThanHeldOnes()
+        {
+            using (Host host = Pack(out int wolf))
+            {
+                host.Set("0 Quick Settings", "MaxChaseDistance", "10");
+                int far = host.Spawn("Boar", 0f, 9f);
+                host.At(far).GetComponent<MonsterAI>().enabled = false;
+                host.Wait(1f);
+                host.Hit(0, far, 1f);
+                host.Wait(1f);
+                MonsterAI ai = host.At(wolf).GetComponent<MonsterAI>();
+                Assert.Null(ai.GetTargetCreature());
+                host.Move(0f, 1f);
+                host.Hit(0, far, 1f);
+                host.Wait(0.5f);
+                Assert.Equal(host.At(far), ai.GetTargetCreature());
+                host.Move(0f, -2f);
+                host.Wait(0.5f);
+                Assert.Null(ai.GetTargetCreature());
+            }
+        }
     }
 }
