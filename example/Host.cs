@@ -182,6 +182,23 @@ namespace Example
             }
         }
 
+        /// <summary>A portal takes the player there, as the game's portal calls TeleportTo; false when refused.</summary>
+        public bool Teleport(float x, float z)
+        {
+            bool r = Player.TeleportTo(new Vector3(x, Player.transform.position.y, z), Player.transform.rotation, true);
+            Step(1);
+            return r;
+        }
+
+        /// <summary>After a death the game drops the dead player and spawns a new one there.</summary>
+        public void Respawn(float x, float z)
+        {
+            _spawned.Remove(Player.gameObject);
+            UnityEngine.Object.Destroy(Player.gameObject);
+            SpawnPlayer(new Vector3(x, 0f, z));
+            Step(1);
+        }
+
         /// <summary>The attacker (0 = the player) strikes the victim, as the game's attack would.</summary>
         public void Hit(int attacker, int victim, float damage)
         {

@@ -2,7 +2,7 @@
  * Reads host events from standard input, one a line, and plays them on the example host:
  *   spawn <prefab> <x> <z> | tame <n> | interact <n> | hover <n> | key <KeyCode> [Alt|Ctrl|Shift]
  *   pad <button> [<button>] | move <x> <z> | hit <attacker> <victim> <damage> (0 is the player)
- *   wait <seconds> | set <section>/<key>=<value> | status | quit
+ *   teleport <x> <z> | respawn <x> <z> | wait <seconds> | set <section>/<key>=<value> | status | quit
  * Creatures are numbered from 1 in the order they were spawned.
  */
 using System;
@@ -36,6 +36,8 @@ namespace Example
                         case "pad": host.Pad(a.Skip(1).ToArray()); break;
                         case "move": host.Move(F(a[1]), F(a[2])); break;
                         case "hit": host.Hit(int.Parse(a[1]), int.Parse(a[2]), F(a[3])); break;
+                        case "teleport": host.Teleport(F(a[1]), F(a[2])); break;
+                        case "respawn": host.Respawn(F(a[1]), F(a[2])); break;
                         case "wait": host.Wait(F(a[1])); break;
                         case "set":
                             string rest = line.Trim().Substring(4);

@@ -114,6 +114,11 @@ public class ZDOMan
         return z;
     }
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
+    /// <summary>A ZDO left without an owner is taken by the peer near it, which is this one.</summary>
+    internal void ReleaseNearbyZDOS()
+    {
+        foreach (ZDO z in m_objectsByID.Values) if (z.GetOwner() == 0L) z.SetOwner(_session);
+    }
 }
 
 public class ZNet : MonoBehaviour
@@ -123,7 +128,7 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => TimeSeconds;
     public bool IsServer() => true;
     void Awake() { instance = this; if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan(); }
-    void Update() { TimeSeconds += Time.deltaTime; }
+    void Update() { TimeSeconds += Time.deltaTime; ZDOMan.instance.ReleaseNearbyZDOS(); }
 }
 
 public class ZNetScene : MonoBehaviour
