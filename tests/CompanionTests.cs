@@ -1,0 +1,57 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace TameCompanions.Tests
+{
+    public class CompanionTests
+    {
+        [Fact]
+        public void TamedCreatureGetsCompanionHoverAndInteractTogglesFollow()
+        {
+            using (var host = new Host())
+            {
+                int wolf = host.Spawn("Wolf", 3f, 3f);
+                host.Tame(wolf);
+                host.Step(1);
+                Assert.NotNull(host.At(wolf).GetComponent<CompanionController>());
+                Assert.Contains("All follow / stay", host.Hover(wolf));
+                MonsterAI ai = host.At(wolf).GetComponent<MonsterAI>();
+                host.Interact(wolf);
+                Assert.Equal(host.Player.gameObject, ai.GetFollowTarget());
+                host.Move(12f, 0f);
+                host.Wait(3f);
+                Assert.True(Vector3.Distance(host.At(wolf).transform.position, host.Player.transform.position) < 8f);
+                host.Wait(1f);
+                host.Interact(wolf);
+                Assert.Null(ai.GetFollowTarget());
+                Vector3 stay = host.At(wolf).transform.position;
+                host.Move(30f, 0f);
+                host.Wait(2f);
+                Assert.True(Vector3.Distance(stay, host.At(wolf).transform.position) < 3f);
+            }
+        }
+
+        [Fact]
+        public void CommandAllKeyAndPadComboToggleEveryFollowerWithAMessage()
+        {
+            using (var host = new Host())
+            {
+                int a = host.Spawn("Wolf", 3f, 3f), b = host.Spawn("Wolf", -3f, 3f);
+                host.Tame(a); host.Tame(b);
+                host.Interact(a);
+                host.Wait(1f);
+                host.Interact(b);
+                host.Wait(1f);
+                host.Key(KeyCode.H);
+                Assert.Null(host.At(a).GetComponent<MonsterAI>().GetFollowTarget());
+                Assert.Null(host.At(b).GetComponent<MonsterAI>().GetFollowTarget());
+                Assert.Contains("2 tame(s) staying", host.Player.Messages[host.Player.Messages.Count - 1]);
+                host.Wait(1f);
+                host.Pad("LeftTrigger", "ButtonSouth");
+                Assert.Equal(host.Player.gameObject, host.At(a).GetComponent<MonsterAI>().GetFollowTarget());
+                Assert.Equal(host.Player.gameObject, host.At(b).GetComponent<MonsterAI>().GetFollowTarget());
+            }
+        }
+    }
+}
