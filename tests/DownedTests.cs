@@ -26,5 +26,32 @@ namespace TameCompanions.Tests
                 Assert.True(BaseAI.IsEnemy(host.At(dwarf), w));
             }
         }
+
+        [Fact]
+        public void TamesLeaveBuildingsAloneWhileOthersDamageThem()
+        {
+            using (var host = new Host())
+            {
+                int tame = host.Spawn("Wolf", 3f, 3f), wild = host.Spawn("Wolf", -3f, 3f);
+                host.Tame(tame);
+                host.Step(1);
+                var wall = new UnityEngine.GameObject("wall");
+                wall.AddComponent<Piece>();
+                WearNTear wnt = wall.AddComponent<WearNTear>();
+                var rock = new UnityEngine.GameObject("rock").AddComponent<Destructible>();
+                foreach (int n in new[] { tame, wild, 0 })
+                {
+                    HitData hit = new HitData();
+                    hit.m_damage.m_slash = 5f;
+                    hit.SetAttacker(host.At(n));
+                    wnt.Damage(hit);
+                    rock.Damage(hit);
+                }
+                Assert.Equal(90f, wnt.m_health);
+                Assert.Equal(-5f, rock.m_health);
+                UnityEngine.Object.Destroy(wall);
+                UnityEngine.Object.Destroy(rock.gameObject);
+            }
+        }
     }
 }
