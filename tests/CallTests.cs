@@ -28,5 +28,30 @@ namespace TameCompanions.Tests
                 Assert.Null(GameObject.Find("TC_Whistle"));
             }
         }
+
+        [Fact]
+        public void CallGathersFollowersCloseUntilThePlayerLeavesTheSpot()
+        {
+            using (var host = new Host())
+            {
+                int a = host.Spawn("Wolf", 3f, 3f), b = host.Spawn("Wolf", -3f, 3f);
+                host.Tame(a); host.Tame(b);
+                host.Interact(a);
+                host.Wait(1f);
+                host.Interact(b);
+                host.Move(10f, 0f);
+                host.Wait(4f);
+                float Far() => Mathf.Max(Vector3.Distance(host.At(a).transform.position, host.Player.transform.position),
+                                         Vector3.Distance(host.At(b).transform.position, host.Player.transform.position));
+                Assert.True(Far() > 4f);
+                host.Key(KeyCode.J, "Alt");
+                Assert.Equal("2 tame(s): come here!", host.Player.Messages[host.Player.Messages.Count - 1]);
+                host.Wait(4f);
+                Assert.True(Far() < 2.5f);
+                host.Move(30f, 0f);
+                host.Wait(4f);
+                Assert.True(Far() > 4f);
+            }
+        }
     }
 }
