@@ -53,5 +53,24 @@ namespace TameCompanions.Tests
                 Assert.Equal(host.Player.gameObject, host.At(b).GetComponent<MonsterAI>().GetFollowTarget());
             }
         }
+
+        [Fact]
+        public void FollowersLineUpBehindTheLeaderApartFromEachOther()
+        {
+            using (var host = new Host())
+            {
+                int[] w = { host.Spawn("Wolf", 3f, 3f), host.Spawn("Wolf", -3f, 3f), host.Spawn("Wolf", 0f, 4f) };
+                foreach (int n in w) { host.Tame(n); host.Interact(n); host.Wait(1f); }
+                host.Move(20f, 0f);
+                host.Wait(5f);
+                for (int i = 0; i < w.Length; i++)
+                {
+                    Vector3 p = host.At(w[i]).transform.position;
+                    Assert.InRange(host.Player.transform.position.x - p.x, 2f, 8f);
+                    for (int j = i + 1; j < w.Length; j++)
+                        Assert.True(Vector3.Distance(p, host.At(w[j]).transform.position) > 1.2f);
+                }
+            }
+        }
     }
 }
