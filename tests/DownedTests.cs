@@ -53,5 +53,23 @@ namespace TameCompanions.Tests
                 UnityEngine.Object.Destroy(rock.gameObject);
             }
         }
+
+        [Fact]
+        public void OnlyTheOwnersButcherKnifeKillsATame()
+        {
+            using (var host = new Host())
+            {
+                int a = host.Spawn("Wolf", 3f, 3f), b = host.Spawn("Wolf", -3f, 3f);
+                host.Tame(a); host.Tame(b);
+                host.Wait(1f);
+                host.Hit(0, a, 200f);
+                Assert.False(host.At(a).IsDead());
+                host.Player.m_rightItem = new ItemDrop.ItemData();
+                host.Player.m_rightItem.m_shared.m_name = "$item_knife_butcher";
+                host.Hit(0, b, 200f);
+                host.Player.m_rightItem = null;
+                Assert.True(host.At(b) == null || host.At(b).IsDead());
+            }
+        }
     }
 }
