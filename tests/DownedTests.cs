@@ -55,7 +55,7 @@ namespace TameCompanions.Tests
         }
 
         [Fact]
-        public void OnlyTheOwnersButcherKnifeKillsATame()
+        public void OnlyThePlayersButcherKnifeKillsATame()
         {
             using (var host = new Host())
             {
