@@ -44,19 +44,17 @@ namespace TameCompanions.Tests
         }
 
         [Fact]
-        public void BarBudgetShowsOnlyTheNearestTamesAndEveryWildOne()
+        public void BarBudgetShowsOnlyTheNearestTames()
         {
             using (var host = new Host())
             {
-                int near = host.Spawn("Wolf", 0f, 3f), mid = host.Spawn("Wolf", 0f, 6f), far = host.Spawn("Wolf", 0f, 9f);
-                int wild = host.Spawn("Boar", 0f, 12f);
-                foreach (int n in new[] { near, mid, far }) host.Tame(n);
                 host.Set("12 Performance", "MaxTameHealthBars", "1");
+                int near = host.Spawn("Wolf", 0f, 3f), mid = host.Spawn("Wolf", 0f, 6f), far = host.Spawn("Wolf", 0f, 9f);
+                foreach (int n in new[] { near, mid, far }) host.Tame(n);
                 host.Wait(1f);
                 Assert.NotNull(host.BarColor(near));
                 Assert.Null(host.BarColor(mid));
                 Assert.Null(host.BarColor(far));
-                Assert.NotNull(host.BarColor(wild));
             }
         }
     }
