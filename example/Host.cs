@@ -69,6 +69,7 @@ namespace Example
         public void SpawnPlayer(Vector3 pos)
         {
             GameObject go = Track(new GameObject("Player"));
+            go.layer = LayerMask.NameToLayer("character");
             go.transform.position = pos;
             go.AddComponent<ZNetView>();
             go.AddComponent<CapsuleCollider>();
@@ -87,6 +88,7 @@ namespace Example
         {
             var k = Prefabs[prefab];
             GameObject go = Track(new GameObject(prefab));
+            go.layer = LayerMask.NameToLayer("character");
             go.transform.position = new Vector3(x, 0f, z);
             go.AddComponent<ZNetView>();
             CapsuleCollider col = go.AddComponent<CapsuleCollider>();

@@ -28,6 +28,11 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
+        public float this[int i]
+        {
+            get => i == 0 ? x : i == 1 ? y : z;
+            set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; }
+        }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -232,13 +237,30 @@ namespace UnityEngine
         /// <summary>Copies the object and its components field by field, as the engine would clone a prefab.</summary>
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = Instantiate(original, (Transform)null);
-            Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
+            T copy = Clone(original, null);
+            GameObject made = copy as GameObject ?? (copy as Component).gameObject;
+            made.transform.position = position; made.transform.rotation = rotation;
+            if (made.activeInHierarchy) Wake(made);
             return copy;
         }
 
+        static void Wake(GameObject go)
+        {
+            foreach (Component c in go.components.ToArray())
+                if (c is MonoBehaviour mb) mb.Call("Awake");
+            foreach (Transform child in go.transform.children.ToArray())
+                if (child.gameObject.activeSelf) Wake(child.gameObject);
+        }
+
         public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            T copy = Clone(original, parent);
+            GameObject made = copy as GameObject ?? (copy as Component).gameObject;
+            if (made.activeInHierarchy) Wake(made);
+            return copy;
+        }
+
+        static T Clone<T>(T original, Transform parent) where T : Object
         {
             GameObject src = original as GameObject ?? (original as Component).gameObject;
             GameObject go = src.transform is RectTransform ? new GameObject(src.name + "(Clone)", typeof(RectTransform)) : new GameObject(src.name + "(Clone)");
@@ -259,7 +281,7 @@ namespace UnityEngine
                 go.Attach(n);
                 if (ReferenceEquals(c, original)) match = n;
             }
-            foreach (Transform child in src.transform.children) Instantiate(child.gameObject, go.transform);
+            foreach (Transform child in src.transform.children) Clone(child.gameObject, go.transform);
             return original is GameObject ? (T)(Object)go : (T)(Object)match;
         }
     }
@@ -552,7 +574,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        static readonly List<string> Names = new List<string>();
+        static readonly List<string> Names = new List<string> { "Default", "TransparentFX", "Ignore Raycast" };
         public static int GetMask(params string[] names)
         {
             int m = 0;
@@ -576,35 +598,82 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The stand-in world is an open flat plain at y = 0 with nothing on it that blocks a ray:
-    /// casts report the ground where they cross it and nothing else.
+    /// The stand-in world is an open flat plain at y = 0. Casts report where they cross the ground
+    /// and the bounds boxes of enabled colliders on the mask's layers (triggers only when asked
+    /// to collide, a box the ray starts in is not hit), nearest first.
     /// </summary>
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
         static readonly HashSet<(Collider, Collider)> Ignored = new HashSet<(Collider, Collider)>();
 
-        static bool Ground(Vector3 from, Vector3 dir, float maxDistance, out RaycastHit hit)
+        static List<RaycastHit> Cast(Vector3 from, Vector3 dir, float maxDistance, int mask, QueryTriggerInteraction q)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 d = dir.normalized;
+            if (from.y >= 0f && d.y < 0f && from.y / -d.y <= maxDistance)
+            {
+                float t = from.y / -d.y;
+                Vector3 pt = from + d * t; pt.y = 0f;
+                hits.Add(new RaycastHit { point = pt, normal = Vector3.up, distance = t });
+            }
+            foreach (GameObject go in GameObject.All)
+            {
+                if (!go.activeInHierarchy || (mask & (1 << go.layer)) == 0) continue;
+                foreach (Component c in go.components)
+                    if (c is Collider col && col.enabled && (!col.isTrigger || q == QueryTriggerInteraction.Collide)
+                        && HitBox(col.bounds, from, d, maxDistance, out RaycastHit h))
+                    {
+                        h.collider = col;
+                        hits.Add(h);
+                    }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        static bool HitBox(Bounds b, Vector3 from, Vector3 d, float maxDistance, out RaycastHit hit)
         {
             hit = default(RaycastHit);
-            Vector3 d = dir.normalized;
-            if (from.y < 0f || d.y >= 0f) return false;
-            float t = from.y / -d.y;
-            if (t > maxDistance) return false;
-            hit.point = from + d * t; hit.point.y = 0f;
-            hit.normal = Vector3.up; hit.distance = t;
+            if (b.Contains(from)) return false;
+            float near = 0f, far = maxDistance;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = from[i], v = d[i], lo = b.min[i], hi = b.max[i];
+                if (Math.Abs(v) < 1e-6f) { if (o < lo || o > hi) return false; continue; }
+                float t1 = (lo - o) / v, t2 = (hi - o) / v;
+                if (t1 > t2) { float x = t1; t1 = t2; t2 = x; }
+                if (t1 > near) { near = t1; axis = i; }
+                far = Math.Min(far, t2);
+                if (near > far) return false;
+            }
+            if (axis < 0) return false;
+            hit.distance = near;
+            hit.point = from + d * near;
+            Vector3 n = Vector3.zero;
+            n[axis] = d[axis] > 0f ? -1f : 1f;
+            hit.normal = n;
             return true;
         }
 
-        public static bool Raycast(Vector3 from, Vector3 dir, float maxDistance, int mask, QueryTriggerInteraction q) => Ground(from, dir, maxDistance, out _);
-        public static bool Raycast(Vector3 from, Vector3 dir, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction q) => Ground(from, dir, maxDistance, out hit);
-        public static bool Raycast(Vector3 from, Vector3 dir, out RaycastHit hit, float maxDistance, int mask) => Ground(from, dir, maxDistance, out hit);
-        public static bool Linecast(Vector3 a, Vector3 b, int mask, QueryTriggerInteraction q) => Ground(a, b - a, (b - a).magnitude, out _);
-        public static bool SphereCast(Vector3 from, float radius, Vector3 dir, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction q) => Ground(from + Vector3.down * radius, dir, maxDistance, out hit);
+        static bool First(List<RaycastHit> hits, out RaycastHit hit)
+        {
+            hit = hits.Count > 0 ? hits[0] : default(RaycastHit);
+            return hits.Count > 0;
+        }
+
+        public static bool Raycast(Vector3 from, Vector3 dir, float maxDistance, int mask, QueryTriggerInteraction q) => Cast(from, dir, maxDistance, mask, q).Count > 0;
+        public static bool Raycast(Vector3 from, Vector3 dir, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction q) => First(Cast(from, dir, maxDistance, mask, q), out hit);
+        public static bool Raycast(Vector3 from, Vector3 dir, out RaycastHit hit, float maxDistance, int mask) => First(Cast(from, dir, maxDistance, mask, QueryTriggerInteraction.UseGlobal), out hit);
+        public static bool Linecast(Vector3 a, Vector3 b, int mask, QueryTriggerInteraction q) => Cast(a, b - a, (b - a).magnitude, mask, q).Count > 0;
+        public static bool SphereCast(Vector3 from, float radius, Vector3 dir, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction q) => First(Cast(from + Vector3.down * radius, dir, maxDistance, mask, q), out hit);
         public static int RaycastNonAlloc(Vector3 from, Vector3 dir, RaycastHit[] hits, float maxDistance, int mask, QueryTriggerInteraction q)
         {
-            if (hits.Length == 0 || !Ground(from, dir, maxDistance, out hits[0])) return 0;
-            return 1;
+            List<RaycastHit> all = Cast(from, dir, maxDistance, mask, q);
+            int n = Math.Min(all.Count, hits.Length);
+            for (int i = 0; i < n; i++) hits[i] = all[i];
+            return n;
         }
         public static bool CheckCapsule(Vector3 a, Vector3 b, float radius, int mask, QueryTriggerInteraction q) => Mathf.Min(a.y, b.y) - radius < -0.01f;
         public static int OverlapSphereNonAlloc(Vector3 pos, float radius, Collider[] results, int mask, QueryTriggerInteraction q)
