@@ -2,8 +2,8 @@
  * Stand-in for the Unity engine, which is not served here. It holds only what the plug-in uses:
  * value types with real arithmetic, a plain object and component model, and a frame loop
  * (PlayerLoop.Step) that plays the engine's part: Awake on AddComponent, then Start, FixedUpdate,
- * Update, coroutines, LateUpdate and OnGUI for every live behaviour. The world has no colliders of
- * its own: rays and casts meet only a flat ground plane at y = 0.
+ * Update, coroutines, LateUpdate and OnGUI for every live behaviour. The world is a flat ground
+ * plane at y = 0: rays and casts meet it and the bounds boxes of the colliders placed on it.
  */
 using System;
 using System.Collections;

@@ -1,0 +1,36 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace TameCompanions.Tests
+{
+    public class ShipTests
+    {
+        [Fact]
+        public void FollowerBoardsTheLeadersShipButALoxStaysAshore()
+        {
+            using (var host = new Host())
+            {
+                int wolf = host.Spawn("Wolf", 3f, 3f), lox = host.Spawn("Lox", -4f, 3f);
+                host.Tame(wolf); host.Tame(lox);
+                host.Interact(wolf);
+                host.Wait(1f);
+                host.Interact(lox);
+                host.Wait(1f);
+                var hull = new GameObject("ship") { layer = LayerMask.NameToLayer("vehicle") };
+                hull.transform.position = new Vector3(40f, 0f, 0f);
+                hull.AddComponent<Collider>().size = new Vector3(16f, 1f, 16f);
+                Ship ship = hull.AddComponent<Ship>();
+                host.Player.transform.position = new Vector3(40f, 1f, 0f);
+                host.Player.m_standingOnShip = ship;
+                host.Wait(4f);
+                Vector3 w = host.At(wolf).transform.position, l = host.At(lox).transform.position;
+                host.Player.m_standingOnShip = null;
+                Object.Destroy(hull);
+                Assert.True(host.At(wolf).GetComponent<CompanionController>().Aboard, host.Status());
+                Assert.InRange(w.y, 1f, 1.5f);
+                Assert.True(l.y < 0.5f, host.Status());
+            }
+        }
+    }
+}
