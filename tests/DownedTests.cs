@@ -71,5 +71,25 @@ namespace TameCompanions.Tests
                 Assert.True(host.At(b) == null || host.At(b).IsDead());
             }
         }
+
+        [Fact]
+        public void WildCreatureHitByThePlayerIsATamesEnemyForThirtySeconds()
+        {
+            using (var host = new Host())
+            {
+                int wolf = host.Spawn("Wolf", -50f, 0f), dwarf = host.Spawn("Greydwarf", 30f, 0f);
+                host.At(dwarf).GetComponent<MonsterAI>().m_viewRange = 5f;
+                host.Tame(wolf);
+                host.Wait(1f);
+                Character w = host.At(wolf), d = host.At(dwarf);
+                Assert.False(BaseAI.IsEnemy(w, d));
+                host.Hit(0, dwarf, 1f);
+                Assert.True(BaseAI.IsEnemy(w, d));
+                host.Wait(28f);
+                Assert.True(BaseAI.IsEnemy(w, d));
+                host.Wait(3f);
+                Assert.False(BaseAI.IsEnemy(w, d), host.Status());
+            }
+        }
     }
 }
