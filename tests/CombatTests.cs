@@ -94,5 +94,30 @@ namespace TameCompanions.Tests
                 Assert.Null(ai.GetTargetCreature());
             }
         }
+
+        [Fact]
+        public void OnlyARangedCompanionTakesOnAHighFlier()
+        {
+            using (Host host = Pack(out int wolf))
+            {
+                int archer = host.Spawn("Wolf", 2f, -2f);
+                ItemDrop bow = new GameObject("bow").AddComponent<ItemDrop>();
+                bow.m_itemData.m_shared.m_aiAttackRange = 20f;
+                bow.m_itemData.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile };
+                ((Humanoid)host.At(archer)).m_defaultItems = new[] { bow.gameObject };
+                host.Tame(archer);
+                host.Interact(archer);
+                int bat = host.Spawn("Boar", 0f, 8f);
+                host.At(bat).GetComponent<MonsterAI>().enabled = false;
+                host.At(bat).m_flying = true;
+                host.At(bat).transform.position = new Vector3(0f, 8f, 8f);
+                host.Wait(1f);
+                host.Hit(0, bat, 1f);
+                host.Wait(0.5f);
+                Object.Destroy(bow.gameObject);
+                Assert.Null(host.At(wolf).GetComponent<MonsterAI>().GetTargetCreature());
+                Assert.Equal(host.At(bat), host.At(archer).GetComponent<MonsterAI>().GetTargetCreature());
+            }
+        }
     }
 }
