@@ -238,9 +238,19 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Clone(original, null);
-            GameObject made = copy as GameObject ?? (copy as Component).gameObject;
-            made.transform.position = position; made.transform.rotation = rotation;
-            if (made.activeInHierarchy) Wake(made);
+            Transform t = Owner(copy).transform;
+            t.position = position; t.rotation = rotation;
+            return Woken(copy);
+        }
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Woken(Clone(original, parent));
+
+        static GameObject Owner(Object o) => o as GameObject ?? ((Component)o).gameObject;
+
+        /// <summary>As the engine does for a new active object: Awake on its behaviours and its active children's.</summary>
+        static T Woken<T>(T copy) where T : Object
+        {
+            if (Owner(copy).activeInHierarchy) Wake(Owner(copy));
             return copy;
         }
 
@@ -252,17 +262,9 @@ namespace UnityEngine
                 if (child.gameObject.activeSelf) Wake(child.gameObject);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T copy = Clone(original, parent);
-            GameObject made = copy as GameObject ?? (copy as Component).gameObject;
-            if (made.activeInHierarchy) Wake(made);
-            return copy;
-        }
-
         static T Clone<T>(T original, Transform parent) where T : Object
         {
-            GameObject src = original as GameObject ?? (original as Component).gameObject;
+            GameObject src = Owner(original);
             GameObject go = src.transform is RectTransform ? new GameObject(src.name + "(Clone)", typeof(RectTransform)) : new GameObject(src.name + "(Clone)");
             if (src.transform is RectTransform srt) ((RectTransform)go.transform).sizeDelta = srt.sizeDelta;
             go.transform.localScale = src.transform.localScale;
@@ -611,9 +613,9 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             Vector3 d = dir.normalized;
-            if (from.y >= 0f && d.y < 0f && from.y / -d.y <= maxDistance)
+            float t = d.y < 0f ? from.y / -d.y : -1f;
+            if (from.y >= 0f && t >= 0f && t <= maxDistance)
             {
-                float t = from.y / -d.y;
                 Vector3 pt = from + d * t; pt.y = 0f;
                 hits.Add(new RaycastHit { point = pt, normal = Vector3.up, distance = t });
             }

@@ -34,11 +34,8 @@ namespace TameCompanions.Tests
         {
             using (var host = new Host())
             {
-                int a = host.Spawn("Wolf", 3f, 3f), b = host.Spawn("Wolf", -3f, 3f);
-                host.Tame(a); host.Tame(b);
-                host.Interact(a);
-                host.Wait(1f);
-                host.Interact(b);
+                int[] n = Followers.Spawn(host, ("Wolf", 3f, 3f), ("Wolf", -3f, 3f));
+                int a = n[0], b = n[1];
                 host.Move(10f, 0f);
                 host.Wait(4f);
                 float Far() => Mathf.Max(Vector3.Distance(host.At(a).transform.position, host.Player.transform.position),

@@ -37,12 +37,8 @@ namespace TameCompanions.Tests
         {
             using (var host = new Host())
             {
-                int a = host.Spawn("Wolf", 3f, 3f), b = host.Spawn("Wolf", -3f, 3f);
-                host.Tame(a); host.Tame(b);
-                host.Interact(a);
-                host.Wait(1f);
-                host.Interact(b);
-                host.Wait(1f);
+                int[] n = Followers.Spawn(host, ("Wolf", 3f, 3f), ("Wolf", -3f, 3f));
+                int a = n[0], b = n[1];
                 host.Key(KeyCode.H);
                 Assert.Null(host.At(a).GetComponent<MonsterAI>().GetFollowTarget());
                 Assert.Null(host.At(b).GetComponent<MonsterAI>().GetFollowTarget());
@@ -59,8 +55,7 @@ namespace TameCompanions.Tests
         {
             using (var host = new Host())
             {
-                int[] w = { host.Spawn("Wolf", 3f, 3f), host.Spawn("Wolf", -3f, 3f), host.Spawn("Wolf", 0f, 4f) };
-                foreach (int n in w) { host.Tame(n); host.Interact(n); host.Wait(1f); }
+                int[] w = Followers.Spawn(host, ("Wolf", 3f, 3f), ("Wolf", -3f, 3f), ("Wolf", 0f, 4f));
                 host.Move(20f, 0f);
                 host.Wait(5f);
                 for (int i = 0; i < w.Length; i++)

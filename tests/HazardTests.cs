@@ -22,9 +22,9 @@ namespace TameCompanions.Tests
                 col.size = new Vector3(2f, 1f, 2f);
                 fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning;
                 host.Wait(3f);
-                float out_ = col.bounds.SqrDistance(host.At(wolf).transform.position + Vector3.up * 0.5f);
+                float gap = col.bounds.SqrDistance(host.At(wolf).transform.position + Vector3.up * 0.5f);
                 Object.Destroy(fire);
-                Assert.True(out_ > 0.5f, "still at the fire: " + host.Status());
+                Assert.True(gap > 0.5f, "still at the fire: " + host.Status());
             }
         }
 

@@ -11,12 +11,8 @@ namespace TameCompanions.Tests
         {
             using (var host = new Host())
             {
-                int wolf = host.Spawn("Wolf", 3f, 3f), lox = host.Spawn("Lox", -4f, 3f);
-                host.Tame(wolf); host.Tame(lox);
-                host.Interact(wolf);
-                host.Wait(1f);
-                host.Interact(lox);
-                host.Wait(1f);
+                int[] n = Followers.Spawn(host, ("Wolf", 3f, 3f), ("Lox", -4f, 3f));
+                int wolf = n[0], lox = n[1];
                 var hull = new GameObject("ship") { layer = LayerMask.NameToLayer("vehicle") };
                 hull.transform.position = new Vector3(40f, 0f, 0f);
                 hull.AddComponent<Collider>().size = new Vector3(16f, 1f, 16f);
