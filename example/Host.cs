@@ -88,6 +88,13 @@ namespace Example
         {
             var k = Prefabs[prefab];
             GameObject go = Track(new GameObject(prefab));
+            // The scene knows each prefab by its name's hash; a bare inactive object of that name stands for it.
+            if (ZNetScene.instance.GetPrefab(prefab.GetStableHashCode()) == null)
+            {
+                GameObject template = new GameObject(prefab);
+                template.SetActive(false);
+                ZNetScene.instance.Prefabs[prefab.GetStableHashCode()] = template;
+            }
             go.layer = LayerMask.NameToLayer("character");
             go.transform.position = new Vector3(x, 0f, z);
             go.AddComponent<ZNetView>();
@@ -114,7 +121,12 @@ namespace Example
         GameObject Track(GameObject go) { _spawned.Add(go); return go; }
 
         /// <summary>Creature n (from 1), or the player for 0.</summary>
-        public Character At(int n) => n == 0 ? (Character)Player : Creatures[n - 1];
+        public Character At(int n)
+        {
+            Character c = n == 0 ? Player : Creatures[n - 1];
+            if (c == null) throw new ArgumentException("#" + n + " is gone");
+            return c;
+        }
 
         public void Tame(int n) => At(n).GetComponent<Tameable>().Tame();
 

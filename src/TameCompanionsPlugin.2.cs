@@ -354,8 +354,8 @@ namespace TameCompanions
             if (pad == null) return false;
             UnityEngine.InputSystem.Controls.ButtonControl btn = Control(pad, button);
             // The main button must go down this frame, while the modifier only has to be held.
-            // Holding LeftBumper and then pressing DPadUp fires once; holding DPadUp and then
-            // pressing LeftBumper fires nothing.
+            // Holding LeftShoulder and then pressing DPadUp fires once; holding DPadUp and then
+            // pressing LeftShoulder fires nothing.
             if (btn == null || !btn.wasPressedThisFrame) return false;
             if (modifier == InputManager.GamepadButton.None) return true;
             UnityEngine.InputSystem.Controls.ButtonControl mod = Control(pad, modifier);
@@ -378,14 +378,14 @@ namespace TameCompanions
                 case InputManager.GamepadButton.ButtonEast: return pad.buttonEast; // B
                 case InputManager.GamepadButton.ButtonWest: return pad.buttonWest; // X
                 case InputManager.GamepadButton.ButtonNorth: return pad.buttonNorth; // Y
-                case InputManager.GamepadButton.LeftBumper: return pad.leftShoulder;
-                case InputManager.GamepadButton.RightBumper: return pad.rightShoulder;
+                case InputManager.GamepadButton.LeftShoulder: return pad.leftShoulder;
+                case InputManager.GamepadButton.RightShoulder: return pad.rightShoulder;
                 case InputManager.GamepadButton.LeftTrigger: return pad.leftTrigger;
                 case InputManager.GamepadButton.RightTrigger: return pad.rightTrigger;
                 case InputManager.GamepadButton.LeftStickButton: return pad.leftStickButton;
                 case InputManager.GamepadButton.RightStickButton: return pad.rightStickButton;
-                case InputManager.GamepadButton.ButtonBack: return pad.selectButton;
-                case InputManager.GamepadButton.ButtonStart: return pad.startButton;
+                case InputManager.GamepadButton.SelectButton: return pad.selectButton;
+                case InputManager.GamepadButton.StartButton: return pad.startButton;
                 default: return null;
             }
         }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's own assembly, which is not served here. Only the members the plug-in
  * uses. It plays the game's part plainly within one process: characters have health, levels and
- * tame state; hits go Damage -> RPC_Damage -> CheckDeath -> OnDeath; the AI walks straight to its
+ * tame state; hits go Damage -> RPC_Damage, and the owner's CheckDeath -> OnDeath runs each frame; the AI walks straight to its
  * follow target or its enemy and hits it when close; ZDOs store values; RPCs are delivered at once.
  * Methods the plug-in patches keep the game's names and signatures and are not inlined, so the
  * patches run wherever the stand-in calls them.
@@ -159,6 +159,8 @@ public class ZNetView : MonoBehaviour
         Views.Add(this);
     }
     void OnDestroy() { Views.Remove(this); _zdo = null; }
+    /// <summary>The owner keeps its object's position in the ZDO, as the game's sync does.</summary>
+    void LateUpdate() { if (IsOwner()) _zdo.SetPosition(transform.position); }
     public bool IsValid() => _zdo != null;
     public ZDO GetZDO() => _zdo;
     public bool IsOwner() => _zdo != null && _zdo.IsOwner();
@@ -312,7 +314,13 @@ public class Character : MonoBehaviour
     {
         if (IsDead()) return;
         SetHealth(GetHealth() - hit.GetTotalDamage());
-        CheckDeath();
+    }
+
+    /// <summary>The owner checks for death once a frame, as the game does, not inside the hit.</summary>
+    protected virtual void FixedUpdate()
+    {
+        ZNetView nv = GetComponent<ZNetView>();
+        if (nv != null && nv.IsOwner()) CheckDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -578,6 +586,7 @@ public class Tameable : MonoBehaviour
 {
     public bool m_commandable = true;
     public float m_tamingTime = 1800f;
+    public float m_fedDuration = 30f;
     public EffectList m_petEffect = new EffectList();
     public EffectList m_tamedEffect = new EffectList();
     Character m_character;
@@ -591,8 +600,11 @@ public class Tameable : MonoBehaviour
     }
 
     public bool HaveRider() => false;
-    bool IsHungry() => false;
-    public void Tame() { m_character.SetTamed(true); }
+    ZDO Zdo => GetComponent<ZNetView>()?.GetZDO();
+    /// <summary>Hungry once m_fedDuration has passed since the last meal; one never fed is hungry.</summary>
+    bool IsHungry() => Zdo != null && ZNet.instance.GetTimeSeconds() - Zdo.GetFloat("TameLastFeeding", float.NegativeInfinity) > m_fedDuration;
+    /// <summary>Taming counts as a meal.</summary>
+    public void Tame() { m_character.SetTamed(true); Zdo?.Set("TameLastFeeding", (float)ZNet.instance.GetTimeSeconds()); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()

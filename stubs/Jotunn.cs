@@ -58,8 +58,7 @@ namespace Jotunn.Managers
         {
             None, DPadLeft, DPadRight, DPadUp, DPadDown, ButtonNorth, ButtonSouth, ButtonWest, ButtonEast,
             LeftShoulder, RightShoulder, LeftTrigger, RightTrigger, StartButton, SelectButton,
-            LeftStickButton, RightStickButton,
-            LeftBumper = LeftShoulder, RightBumper = RightShoulder, ButtonStart = StartButton, ButtonBack = SelectButton
+            LeftStickButton, RightStickButton
         }
 
         public static InputManager Instance { get; } = new InputManager();

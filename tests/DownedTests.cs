@@ -68,7 +68,7 @@ namespace TameCompanions.Tests
                 host.Player.m_rightItem.m_shared.m_name = "$item_knife_butcher";
                 host.Hit(0, b, 200f);
                 host.Player.m_rightItem = null;
-                Assert.True(host.At(b) == null || host.At(b).IsDead());
+                Assert.True(host.Creatures[b - 1] == null || host.Creatures[b - 1].IsDead());
             }
         }
 
