@@ -50,6 +50,23 @@ namespace TameCompanions.Tests
         }
 
         [Fact]
+        public void PortalHopLandingWithinNoTeleportNearOfTheFollowerRecallsNothing()
+        {
+            using (Host host = Pack(out int wolf))
+            {
+                host.Move(20f, 0f);
+                host.Wait(3f);
+                // The wolf now stands still where it has walked to, 24 m from where the player lands.
+                Character w = host.At(wolf);
+                w.m_speed = w.m_runSpeed = 0f;
+                Vector3 before = w.transform.position;
+                host.Teleport(before.x + 24f, 0f);
+                host.Wait(21f);
+                Assert.True(Vector3.Distance(before, w.transform.position) < 1f, "moved to " + w.transform.position);
+            }
+        }
+
+        [Fact]
         public void NoRecallWhenItsSettingIsOffOrWithoutADeath()
         {
             using (Host host = Pack(out int wolf))
