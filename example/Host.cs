@@ -89,11 +89,12 @@ namespace Example
             var k = Prefabs[prefab];
             GameObject go = Track(new GameObject(prefab));
             // The scene knows each prefab by its name's hash; a bare inactive object of that name stands for it.
-            if (ZNetScene.instance.GetPrefab(prefab.GetStableHashCode()) == null)
+            int hash = prefab.GetStableHashCode();
+            if (ZNetScene.instance.GetPrefab(hash) == null)
             {
                 GameObject template = new GameObject(prefab);
                 template.SetActive(false);
-                ZNetScene.instance.Prefabs[prefab.GetStableHashCode()] = template;
+                ZNetScene.instance.Prefabs[hash] = template;
             }
             go.layer = LayerMask.NameToLayer("character");
             go.transform.position = new Vector3(x, 0f, z);

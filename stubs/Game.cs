@@ -1,8 +1,9 @@
 /*
  * Stand-in for the game's own assembly, which is not served here. Only the members the plug-in
  * uses. It plays the game's part plainly within one process: characters have health, levels and
- * tame state; hits go Damage -> RPC_Damage, and the owner's CheckDeath -> OnDeath runs each frame; the AI walks straight to its
- * follow target or its enemy and hits it when close; ZDOs store values; RPCs are delivered at once.
+ * tame state; hits go Damage -> RPC_Damage, and the owner's CheckDeath -> OnDeath runs each frame;
+ * the AI walks straight to its follow target or its enemy and hits it when close; ZDOs store
+ * values; RPCs are delivered at once.
  * Methods the plug-in patches keep the game's names and signatures and are not inlined, so the
  * patches run wherever the stand-in calls them.
  */
