@@ -872,6 +872,8 @@ namespace TameCompanions
             GameObject target = Ai.GetFollowTarget();
 
             Vector3 myPos = transform.position;
+            // Cleared before the early exits below; the ship check recomputes it.
+            Aboard = false;
 
             // ohne gespeicherten Leader das Vanilla-Folgeziel uebernehmen
             if (leaderId == 0L)

@@ -231,8 +231,8 @@ namespace TameCompanions
             }
             if (found == null) return null;
             // If the candidate fails the checks, a scan for another enemy follows instead of
-            // leaving the companion idle.
-            if (!Blacklisted(found) && CanEngage(found, out why, true)) return found;
+            // leaving the companion idle. The held target is checked as held, up to the full leash.
+            if (!Blacklisted(found) && CanEngage(found, out why, found != keep)) return found;
             return SearchAlternative(found);
         }
 

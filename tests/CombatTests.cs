@@ -89,6 +89,12 @@ namespace TameCompanions.Tests
                 host.Hit(0, far, 1f);
                 host.Wait(0.5f);
                 Assert.Equal(host.At(far), ai.GetTargetCreature());
+                int near = host.Spawn("Boar", -8.2f, 1.5f);
+                host.At(near).GetComponent<MonsterAI>().enabled = false;
+                CompanionManager.SetAlerted(host.At(near).GetComponent<MonsterAI>(), true);
+                host.Move(0f, 0f);
+                host.Wait(2.5f);
+                Assert.Equal(host.At(far), ai.GetTargetCreature());
                 host.Move(0f, -2f);
                 host.Wait(0.5f);
                 Assert.Null(ai.GetTargetCreature());

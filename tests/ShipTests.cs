@@ -21,9 +21,14 @@ namespace TameCompanions.Tests
                 host.Player.m_standingOnShip = ship;
                 host.Wait(4f);
                 Vector3 w = host.At(wolf).transform.position, l = host.At(lox).transform.position;
+                CompanionController c = host.At(wolf).GetComponent<CompanionController>();
+                bool aboard = c.Aboard;
+                host.Hit(0, 0, 500f);
+                host.Wait(1f);
                 host.Player.m_standingOnShip = null;
                 Object.Destroy(hull);
-                Assert.True(host.At(wolf).GetComponent<CompanionController>().Aboard, host.Status());
+                Assert.True(aboard, host.Status());
+                Assert.False(c.Aboard, "still aboard after the leader died");
                 Assert.InRange(w.y, 1f, 1.5f);
                 Assert.True(l.y < 0.5f, host.Status());
             }
