@@ -952,7 +952,6 @@ namespace TameCompanions
                     if (TeleportBehind(leader, "an Bord")) return;
                 }
             }
-            else Aboard = false;
 
             // Fortschritt messen: kommt das Tier dem Leader naeher?
             float prog = (myPos - _lastPos).magnitude;
