@@ -1,611 +1,393 @@
 /*
- * Changes how tamed creatures pick fights and how they are shown by hooking the game's AI, damage,
- * HUD and player lifecycle methods. Most patches look up a companion in CompanionController's
- * ByCharacter or ByAi maps, and they leave the game's result alone when the mod or a Cfg switch is
- * off or the creature isn't registered. Targeting decisions from IsEnemy and FindEnemy are passed
- * to the companion's Combat object, and each successful MonsterAI.UpdateAI is followed by the
- * companion's AfterAiUpdate. The teleport, death and respawn patches share
- * CompanionManager.PlayerDied to start a recall. BarColors and HudBudget cache their results on
- * timers so the HUD patch can query them every frame.
+ * Registers keyboard commands and gamepad hint bindings, then polls input every frame and sends a
+ * toggle-all or call command through the companion helpers. It also draws an on-screen follower
+ * count with IMGUI. Awake must load the config before it builds the buttons, because their keys
+ * are copied from the config, and it applies the Harmony patches last. Update publishes the
+ * player's own bar colour, clears state when Enabled turns off, and then routes input. OnGUI
+ * reuses a cached style, text and size, and recomputes them at most every quarter second.
  */
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
+using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace TameCompanions
 {
-    [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.IsEnemy), new[] { typeof(Character), typeof(Character) })]
-    internal static class P_IsEnemy
+    /// <summary>
+    /// Jotunn's network check requires every connected peer to run this plugin, and it compares
+    /// versions down to the minor part.
+    /// </summary>
+    [BepInPlugin(Guid, ModName, Version)]
+    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
+    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
+    public class TameCompanionsPlugin : BaseUnityPlugin
     {
-        // The rules apply in order: a downed tame is never an enemy, an unprovoked wild creature
-        // is not an enemy of a registered tame, and a pair the game found neutral can still become
-        // hostile when the wild side is targeting a player or a tame.
-        private static void Postfix(Character a, Character b, ref bool __result)
+        public const string Guid = "com.velveren.MuchBetterTames";
+        public const string ModName = "MuchBetterTames";
+        public const string Version = "4.3.0";
+
+        internal static TameCompanionsPlugin Instance;
+        /// <summary>
+        /// Assigned in Awake; PadInput and WarnOnce log through it without a null check, so they
+        /// rely on Awake having run.
+        /// </summary>
+        internal static ManualLogSource Log;
+        /// <summary>
+        /// Update polls these through ZInput by their Name, so the Name has to match the registered
+        /// string exactly.
+        /// </summary>
+        internal static ButtonConfig CommandAllButton;
+        internal static ButtonConfig CallButton;
+
+        // nur zur Anzeige in der Tastenbelegung
+        internal const string HintMainName = "TC_HintMain";
+        internal const string HintModName = "TC_HintMod";
+        internal const string HintCallMainName = "TC_HintCallMain";
+        internal const string HintCallModName = "TC_HintCallMod";
+
+        void Awake()
         {
-            if (a == null || b == null || ReferenceEquals(a, b)) return;
-            // With no registered companions there is nothing to adjust, so the game's answer
-            // stands.
-            if (CompanionController.All.Count == 0) return;
-            // This is checked first, so a downed tame stays neutral even when a later rule would
-            // make the pair hostile.
-            if (Cfg.Enabled.Value && Cfg.DownedIgnoredByEnemies.Value &&
-                (CompanionController.IsDownedTame(a) || CompanionController.IsDownedTame(b)))
-            { __result = false; return; }
-            // This only covers the ordering where a is the registered tame and b is a wild
-            // non-player creature.
-            if (__result && Cfg.Enabled.Value && Cfg.PassiveUntilProvoked.Value &&
-                a.IsTamed() && !b.IsTamed() && !b.IsPlayer() &&
-                CompanionController.ByCharacter.ContainsKey(a))
+            Instance = this;
+            Log = Logger;
+            useGUILayout = false;
+            // Must come first: the Key fields below copy the config values once here, so later
+            // config edits do not reach these ButtonConfig objects.
+            Cfg.Init(Config);
+
+            CommandAllButton = new ButtonConfig
             {
-                var ai = b.GetBaseAI();
-                // b counts as provoked when its AI is alerted or Provoke has recorded it;
-                // otherwise it stays neutral toward the tame.
-                if (!(ai != null && ai.IsAlerted()) && !Provoke.IsProvoked(b)) { __result = false; return; }
-            }
-            // From here on, only pairs the game considered non-hostile can be turned hostile.
-            if (__result) return;
-            if (!Cfg.DefenseEnabled.Value || !Cfg.Enabled.Value) return;
-            bool aTame = a.IsTamed(), bTame = b.IsTamed();
-            // Exactly one side must be tamed; pairs of two tames or two wild creatures keep the
-            // game's answer.
-            if (aTame == bTame) return;
-            Character tame = aTame ? a : b, other = aTame ? b : a;
-            if (other.IsPlayer() || tame.IsPlayer()) return;
-            if (!CompanionController.ByCharacter.TryGetValue(tame, out var c) || c == null) return;
-            // With DefenseNonFollowers off, only tames whose Tameable is commandable take part in
-            // defence.
-            if (!Cfg.DefenseNonFollowers.Value && (c.Tm == null || !c.Tm.m_commandable)) return;
-            var ai2 = other.GetBaseAI() as MonsterAI;
-            if (ai2 == null) return;
-            var t = ai2.GetTargetCreature();
-            // Example: a wolf whose MonsterAI targets the owner becomes an enemy of the tame even
-            // though the game treated the two as neutral.
-            if (t != null && (t.IsPlayer() || t.IsTamed()))
-                __result = true;
-        }
-    }
+                Name = "TC_CommandAll",
+                Key = Cfg.CommandAllKey.Value,
+                ActiveInGUI = false,
+                ActiveInCustomGUI = false
+            };
+            InputManager.Instance.AddButton(Guid, CommandAllButton);
 
-    [HarmonyPatch]
-    internal static class P_MonsterAI_UpdateAI
-    {
-        private static bool _warned;
-        /// <summary>
-        /// Both field accessors are resolved once; they are null when the field isn't found, and
-        /// each use checks for null so that step is skipped.
-        /// </summary>
-        private static readonly AccessTools.FieldRef<MonsterAI, Character> TargetRef = Ref<Character>("m_targetCreature");
-        private static readonly AccessTools.FieldRef<MonsterAI, StaticTarget> StaticRef = Ref<StaticTarget>("m_targetStatic");
-        private static AccessTools.FieldRef<MonsterAI, F> Ref<F>(string field)
-        { try { return AccessTools.Field(typeof(MonsterAI), field) != null ? AccessTools.FieldRefAccess<MonsterAI, F>(field) : null; } catch { return null; } }
-        private static System.Reflection.MethodBase TargetMethod() =>
-            AccessTools.DeclaredMethod(typeof(MonsterAI), "UpdateAI");
-        /// <summary>
-        /// When Prepare returns false, the whole patch is skipped if MonsterAI doesn't declare
-        /// UpdateAI.
-        /// </summary>
-        private static bool Prepare() => TargetMethod() != null;
+            CallButton = new ButtonConfig
+            {
+                Name = "TC_Call",
+                Key = Cfg.CallKey.Value,
+                ActiveInGUI = false,
+                ActiveInCustomGUI = false
+            };
+            InputManager.Instance.AddButton(Guid, CallButton);
 
-        /// <summary>
-        /// Runs before each AI tick and swallows every exception, so the game's own update always
-        /// runs afterward.
-        /// </summary>
-        private static void Prefix(MonsterAI __instance)
-        {
+            // Controller-Kombinationen werden NICHT ueber diese Buttons ausgeloest:
+            // geprueft wird der Zustand direkt an UnityEngine.InputSystem.Gamepad.current.
+            // Hier bleiben sie nur fuer die Tastenbelegungs-Anzeige registriert.
             try
             {
-                if (!Cfg.Enabled.Value) return;
-                if (TargetRef != null && Cfg.DownedIgnoredByEnemies.Value)
+                // GamepadConfig gets the ConfigEntry itself, so the shown binding tracks the
+                // setting; any failure here is only logged, and Awake goes on to patch.
+                InputManager.Instance.AddButton(Guid, new ButtonConfig
                 {
-                    var t = __instance.GetTargetCreature();
-                    // Writing the private field directly makes the attacker drop a downed tame
-                    // before the tick chooses its next move.
-                    if (t != null && CompanionController.IsDownedTame(t)) TargetRef(__instance) = null;
-                }
-                if (CompanionController.ByAi.TryGetValue(__instance, out var c) && c != null && c.Ch != null && c.Ch.IsTamed())
+                    Name = HintMainName,
+                    GamepadConfig = Cfg.CommandAllPad,
+                    ActiveInGUI = false,
+                    ActiveInCustomGUI = false
+                });
+                InputManager.Instance.AddButton(Guid, new ButtonConfig
                 {
-                    if (StaticRef != null && Cfg.TamesIgnoreStructures.Value && __instance.GetStaticTarget() != null)
-                        StaticRef(__instance) = null;
-                    // Alert is forced only on the client that owns the creature's ZNetView, and
-                    // only when the tame already has a creature target.
-                    if (Cfg.CombatAI.Value && !__instance.IsAlerted() && __instance.GetTargetCreature() != null &&
-                        c.Nv != null && c.Nv.IsValid() && c.Nv.IsOwner())
-                        CompanionManager.SetAlerted(__instance, true);
-                }
-            }
-            catch { }
-        }
+                    Name = HintModName,
+                    GamepadConfig = Cfg.CommandAllPadModifier,
+                    ActiveInGUI = false,
+                    ActiveInCustomGUI = false
+                });
 
-        private static void Postfix(MonsterAI __instance, bool __result)
-        {
-            // The companion logic runs only on ticks where UpdateAI returned true.
-            if (!__result) return;
-            try
-            {
-                if (CompanionController.ByAi.TryGetValue(__instance, out var c) && c != null) c.AfterAiUpdate();
+                InputManager.Instance.AddButton(Guid, new ButtonConfig
+                {
+                    Name = HintCallMainName,
+                    GamepadConfig = Cfg.CallPad,
+                    ActiveInGUI = false,
+                    ActiveInCustomGUI = false
+                });
+                InputManager.Instance.AddButton(Guid, new ButtonConfig
+                {
+                    Name = HintCallModName,
+                    GamepadConfig = Cfg.CallPadModifier,
+                    ActiveInGUI = false,
+                    ActiveInCustomGUI = false
+                });
             }
             catch (Exception e)
             {
-                // Only the first failure is logged, so a failing companion doesn't flood the log
-                // on every tick.
-                if (!_warned) { _warned = true; TameCompanionsPlugin.Log.LogWarning("Gefahren-Logik: " + e); }
+                Log.LogWarning("Hint-Buttons: " + e.Message);
             }
-        }
-    }
 
-    [HarmonyPatch]
-    internal static class P_BaseAI_FindEnemy
-    {
-        private static System.Reflection.MethodBase TargetMethod()
-        {
-            try { return AccessTools.DeclaredMethod(typeof(BaseAI), "FindEnemy", Type.EmptyTypes); }
-            catch { return null; }
-        }
-        private static bool Prepare()
-        {
-            var mi = TargetMethod() as System.Reflection.MethodInfo;
-            // The patch applies only when FindEnemy returns a Character and takes no parameters.
-            return mi != null && mi.ReturnType == typeof(Character) && mi.GetParameters().Length == 0;
-        }
-
-        private static void Postfix(BaseAI __instance, ref Character __result)
-        {
-            try
-            {
-                if (!Cfg.Enabled.Value || !Cfg.CombatAI.Value) return;
-                if (!CompanionController.ByAi.TryGetValue(__instance, out var c) || c == null || c.Combat == null || !c.Ch.IsTamed()) return;
-                // ChooseTarget receives the game's pick, which may be null, and can replace it.
-                __result = c.Combat.ChooseTarget(__result);
-            }
-            catch { }
-        }
-    }
-
-    [HarmonyPatch]
-    internal static class P_BaseAI_RandomMovementArroundPoint
-    {
-        private static System.Reflection.MethodBase TargetMethod()
-        {
-            try { return AccessTools.DeclaredMethod(typeof(BaseAI), "RandomMovementArroundPoint",
-                new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) }); }
-            catch { return null; }
-        }
-        private static bool Prepare() => TargetMethod() != null;
-
-        /// <summary>
-        /// __0 is the first float argument of RandomMovementArroundPoint. Returning false skips the
-        /// game's wandering while HoldEngaged says the tame should stay in the fight; every other
-        /// case, and any exception, lets the wandering run.
-        /// </summary>
-        private static bool Prefix(BaseAI __instance, float __0)
-        {
-            try
-            {
-                if (!(Cfg.Enabled.Value && Cfg.CombatAI.Value) || !Cfg.StayInFight.Value) return true;
-                if (!CompanionController.ByAi.TryGetValue(__instance, out var c) || c == null || c.Combat == null || !c.Ch.IsTamed()) return true;
-                return !c.Combat.HoldEngaged(__0);
-            }
-            catch { return true; }
-        }
-    }
-
-    [HarmonyPatch]
-    internal static class P_Humanoid_StartAttack
-    {
-        private static System.Reflection.MethodBase TargetMethod()
-        {
-            try { return AccessTools.DeclaredMethod(typeof(Humanoid), "StartAttack", new[] { typeof(Character), typeof(bool) }); }
-            catch { return null; }
-        }
-        private static bool Prepare()
-        {
-            var mi = TargetMethod() as System.Reflection.MethodInfo;
-            return mi != null && mi.ReturnType == typeof(bool);
+            new Harmony(Guid).PatchAll();
+            Log.LogInfo("MuchBetterTames " + Version + " geladen.");
         }
 
         /// <summary>
-        /// While SurvivalOverride is set, the attack is reported as not started and the game's
-        /// StartAttack is skipped.
+        /// Keys already warned about. The set is never cleared, so each key logs at most once per
+        /// session; HashSet.Add returning false suppresses the repeats.
         /// </summary>
-        private static bool Prefix(Humanoid __instance, ref bool __result)
+        static readonly HashSet<string> Warned = new HashSet<string>();
+        internal static void WarnOnce(string key, string msg)
         {
+            if (Warned.Add(key)) Log.LogWarning(msg + " (further warnings of this kind are suppressed)");
+        }
+
+        void Update()
+        {
+            // Runs before the Enabled check, so it keeps running while the feature is off; its
+            // exceptions are swallowed every frame.
+            try { BarColors.PublishOwn(); } catch { }
+
+            bool on = Cfg.Enabled.Value;
+            // Clears only on the frame Enabled turns from true to false; since _wasEnabled starts
+            // true, starting disabled clears once on the first frame.
+            if (!on && _wasEnabled)
+            {
+                Hazards.Clear();
+                Formation.Clear();
+            }
+            _wasEnabled = on;
+            if (!on) return;
+
+            Whistle.EnsureRpc();
+
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+
             try
             {
-                if (!Cfg.Enabled.Value) return true;
-                if (!CompanionController.ByCharacter.TryGetValue(__instance, out var c) || c == null) return true;
-                if (!c.SurvivalOverride) return true;
-                __result = false;
-                return false;
+                // Command-all fires on its key or its gamepad combo; call needs its key plus the
+                // keyboard modifier, or its own combo. When both are triggered and CanTakeInput is
+                // true, only ToggleAll runs.
+                if ((ZInput.GetButtonDown(CommandAllButton.Name) || PadInput.ComboPressed(Cfg.CommandAllPad.Value, Cfg.CommandAllPadModifier.Value)) && CompanionManager.CanTakeInput(p))
+                    CompanionManager.ToggleAll(p);
+                else if (((ZInput.GetButtonDown(CallButton.Name) && PadInput.KeyModifierHeld(Cfg.CallKeyModifier.Value))
+                          || PadInput.ComboPressed(Cfg.CallPad.Value, Cfg.CallPadModifier.Value)) && CompanionManager.CanTakeInput(p))
+                    CallCommand.Call(p);
             }
-            catch { return true; }
+            catch (Exception e) { WarnOnce("Input", "Input-Fehler: " + e.Message); }
+        }
+
+        bool _wasEnabled = true;
+        float _cntAt = -99f;
+        string _cntText = "";
+        private UnityEngine.GUIStyle _style, _shadow;
+        private int _styleSize;
+
+        /// <summary>
+        /// Private HUD root; if the field is not found this is null, and IsHudHidden then treats
+        /// the HUD as visible.
+        /// </summary>
+        static readonly FieldInfo HudRoot = AccessTools.Field(typeof(Hud), "m_rootObject");
+        private int _cntN;
+        private bool _cntHidden;
+        private UnityEngine.Vector2 _cntSize;
+        void OnGUI()
+        {
+            if (Event.current == null || Event.current.type != EventType.Repaint) return;
+            if (!Cfg.Enabled.Value || !Cfg.ShowFollowerCount.Value) return;
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            // Hides the counter while the inventory is open; if the check throws, drawing
+            // continues.
+            try { if (InventoryGui.IsVisible()) return; } catch { }
+
+            // Scale relative to a 1080-pixel-high screen: at 1440 rows k is 1.333, so a size of 18
+            // becomes 24; the size never drops below 8.
+            float k = Screen.height / 1080f;
+            int sz = Mathf.Max(8, Mathf.RoundToInt(Cfg.FollowerCountSize.Value * k));
+            bool changed = false;
+            // Styles are built lazily here because GUI.skin is only usable inside OnGUI, and they
+            // are rebuilt only when the scaled size changes.
+            if (_style == null || _styleSize != sz)
+            {
+                _styleSize = sz;
+                _style = new GUIStyle(GUI.skin.label)
+                {
+                    fontSize = sz,
+                    fontStyle = FontStyle.Bold,
+                    wordWrap = false
+                };
+                _style.normal.textColor = new Color(1f, 1f, 1f, 1f);
+                _shadow = new GUIStyle(_style);
+                _shadow.normal.textColor = new Color(0f, 0f, 0f, 0.85f);
+                changed = true;
+            }
+
+            float now = Time.unscaledTime;
+            // Recomputes at most every 0.25 s of unscaled time, or at once after a style rebuild
+            // so the measured size matches the new font.
+            if (changed || now - _cntAt > 0.25f)
+            {
+                _cntAt = now;
+                _cntN = CompanionManager.CountFollowers(p);
+                _cntHidden = _cntN > 0 && IsHudHidden();
+                string t = _cntN > 0 ? Loc.T("follow_n", _cntN) : "";
+                if (changed || t != _cntText)
+                {
+                    _cntText = t;
+                    // Measures only when the text changed; empty text keeps the old size, which
+                    // goes unused because the count is zero.
+                    if (t.Length > 0) _cntSize = _style.CalcSize(new GUIContent(t));
+                }
+            }
+            if (_cntN <= 0 || _cntHidden) return;
+            string text = _cntText;
+            Vector2 msz = _cntSize;
+            float w = msz.x + 4f, h = msz.y + 2f;
+            float ox = Cfg.FollowerCountX.Value * k;
+            float oy = Cfg.FollowerCountY.Value * k;
+            string anchor = Cfg.FollowerCountAnchor.Value;
+            float fx = ox, fy = oy;
+            // Anchor is matched by substring: Right measures ox from the right edge, Center
+            // centres and shifts by ox, and anything else measures from the left; a Bottom prefix
+            // measures oy from the bottom. Example at 1920 wide with Right, ox 20 and w 104: fx =
+            // 1796.
+            if (anchor.Contains("Right")) fx = Screen.width - ox - w;
+            else if (anchor.Contains("Center")) fx = Screen.width * 0.5f - w * 0.5f + ox;
+            if (anchor.StartsWith("Bottom")) fy = Screen.height - oy - h;
+            Rect r = new Rect(fx, fy, w, h);
+            GUI.Label(new Rect(r.x + 1f, r.y + 1f, r.width, r.height), text, _shadow);
+            GUI.Label(r, text, _style);
         }
 
         /// <summary>
-        /// The postfix sees the final result, so attacks blocked by the prefix or refused by the
-        /// game don't update LastAttackStart.
+        /// A missing Hud instance counts as hidden; a missing field, a missing root or a reflection
+        /// failure counts as visible.
         /// </summary>
-        private static void Postfix(Humanoid __instance, bool __result)
-        {
-            if (!__result) return;
-            try
-            {
-                if (CompanionController.ByCharacter.TryGetValue(__instance, out var c) && c != null && c.Combat != null)
-                    c.Combat.LastAttackStart = Time.time;
-            }
-            catch { }
-        }
-    }
-
-    [HarmonyPatch]
-    internal static class P_Aoe_Awake
-    {
-        private static System.Reflection.MethodBase TargetMethod()
-        {
-            try { return AccessTools.DeclaredMethod(typeof(Aoe), "Awake", Type.EmptyTypes); }
-            catch { return null; }
-        }
-        private static bool Prepare() => TargetMethod() != null;
-
-        private static void Postfix(Aoe __instance)
+        static bool IsHudHidden()
         {
             try
             {
-                // Each Aoe is registered as a hazard when it wakes, but only while all three
-                // switches are on.
-                if (Cfg.Enabled.Value && Cfg.AvoidHazards.Value && Cfg.DynamicHazards.Value) Hazards.RegisterAoe(__instance);
-            }
-            catch { }
-        }
-    }
-
-    [HarmonyPatch(typeof(Character), nameof(Character.Damage), new[] { typeof(HitData) })]
-    internal static class P_Character_Damage_Signal
-    {
-        // Runs before damage is applied, and only hits from this client's own player on a wild
-        // non-player creature are signalled for owner assistance.
-        private static void Prefix(Character __instance, HitData hit)
-        {
-            try
-            {
-                if (hit == null || __instance == null || !Cfg.Enabled.Value || !Cfg.CombatAI.Value || !Cfg.AssistOwner.Value) return;
-                var me = Player.m_localPlayer;
-                if (me == null || hit.GetAttacker() != me) return;
-                if (__instance.IsPlayer() || __instance.IsTamed()) return;
-                Signals.LocalPlayerHit(__instance);
-            }
-            catch { }
-        }
-    }
-
-    internal static class StructureGuard
-    {
-        /// <summary>
-        /// Returns true only when a tamed non-player attacker hits an object that has a Piece
-        /// component; any exception returns false, so the damage goes through.
-        /// </summary>
-        internal static bool Blocks(Component target, HitData hit)
-        {
-            try
-            {
-                if (hit == null || !Cfg.Enabled.Value || !Cfg.TamesIgnoreStructures.Value) return false;
-                Character att = hit.GetAttacker();
-                if (att == null || att.IsPlayer() || !att.IsTamed()) return false;
-                return target != null && target.GetComponent<Piece>() != null;
+                if (Hud.instance == null) return true;
+                GameObject root = HudRoot != null ? HudRoot.GetValue(Hud.instance) as GameObject : null;
+                return root != null && !root.activeInHierarchy;
             }
             catch { return false; }
         }
     }
 
-    [HarmonyPatch(typeof(WearNTear), "Damage")]
-    internal static class P_WearNTear_Damage
-    {
-        /// <summary>
-        /// A false return from the prefix skips the game's Damage entirely.
-        /// </summary>
-        private static bool Prefix(WearNTear __instance, HitData hit)
-            => !StructureGuard.Blocks(__instance, hit);
-    }
-
-    [HarmonyPatch(typeof(Destructible), "Damage")]
-    internal static class P_Destructible_Damage
-    {
-        private static bool Prefix(Destructible __instance, HitData hit)
-            => !StructureGuard.Blocks(__instance, hit);
-    }
-
-    [HarmonyPatch(typeof(Game), "Start")]
-    internal static class P_Game_Start
-    {
-        /// <summary>
-        /// Both recall RPCs take a long and a Vector3 and are registered once the game starts; a
-        /// failure is logged only once through WarnOnce.
-        /// </summary>
-        private static void Postfix()
-        {
-            try
-            {
-                if (ZRoutedRpc.instance != null)
-                {
-                    ZRoutedRpc.instance.Register<long, Vector3>("TC_Recall", CompanionManager.RPC_Recall);
-                    ZRoutedRpc.instance.Register<long, Vector3>("TC_RecallRetry", CompanionManager.RPC_RecallRetry);
-                }
-            }
-            catch (Exception e) { TameCompanionsPlugin.WarnOnce("RPC-Registrierung", "RPC-Registrierung: " + e.Message); }
-        }
-    }
-
-    [HarmonyPatch(typeof(Player), "TeleportTo")]
-    internal static class P_Player_TeleportTo
-    {
-        private static void Postfix(Player __instance, bool __result)
-        {
-            try
-            {
-                // Only a successful teleport of this client's own player triggers a recall; the
-                // false argument separates it from the recall after death.
-                if (!__result || __instance != Player.m_localPlayer) return;
-                if (!Cfg.Enabled.Value || !Cfg.FollowPortals.Value) return;
-                CompanionManager.StartRecall(__instance, false);
-            }
-            catch { }
-        }
-    }
-
-    [HarmonyPatch(typeof(Player), "OnDeath")]
-    internal static class P_Player_OnDeath
-    {
-        private static void Prefix(Player __instance)
-        {
-            if (__instance == Player.m_localPlayer) CompanionManager.PlayerDied = true;
-        }
-    }
-
-    [HarmonyPatch(typeof(Player), "OnSpawned")]
-    internal static class P_Player_OnSpawned
-    {
-        private static void Postfix(Player __instance)
-        {
-            try
-            {
-                // The flag is used up by the first spawn after a death, so each death triggers at
-                // most one recall, and it is cleared even when RecallOnDeath is off.
-                if (__instance != Player.m_localPlayer || !CompanionManager.PlayerDied) return;
-                CompanionManager.PlayerDied = false;
-                if (Cfg.Enabled.Value && Cfg.RecallOnDeath.Value)
-                    CompanionManager.StartRecall(__instance, true);
-            }
-            catch { }
-        }
-    }
-
     /// <summary>
-    /// Gives each player a bar colour index. Each player publishes their own choice on their ZDO
-    /// under Key, and every client resolves clashes deterministically from player ids.
+    /// Reads Unity's Input System directly. The NoInlining helpers keep Input System types out of
+    /// the callers, so a load failure is thrown inside the callers' try blocks.
     /// </summary>
-    internal static class BarColors
+    internal static class PadInput
     {
-        internal const string Key = "TC_BarColor";
-        private static float _next;
-        private static Dictionary<long, int> _assigned = new Dictionary<long, int>();
-        private static float _nextPublish;
         /// <summary>
-        /// A deterministic 64-bit scramble of id and salt, so every client gets the same order for
-        /// the same inputs without exchanging messages.
+        /// The first exception in ComboPressed sets this, and from then on both ComboPressed and
+        /// Held return false; _kbBroken does the same for KeyModifierHeld.
         /// </summary>
-        private static ulong Mix(long id, int salt)
-        {
-            unchecked
-            {
-                ulong x = (ulong)id * 0x9E3779B97F4A7C15UL + (ulong)salt * 0xBF58476D1CE4E5B9UL;
-                x ^= x >> 30; x *= 0xBF58476D1CE4E5B9UL; x ^= x >> 27; x *= 0x94D049BB133111EBUL; x ^= x >> 31;
-                return x;
-            }
-        }
-        internal static void PublishOwn()
-        {
-            // Publishing is throttled to once every 2 seconds.
-            if (Time.time < _nextPublish) return;
-            _nextPublish = Time.time + 2f;
-            var p = Player.m_localPlayer;
-            if (p == null) return;
-            var nv = p.GetComponent<ZNetView>();
-            if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;
-            int idx = Cfg.GetBarColorIndex();
-            // The ZDO is written only when the stored value differs, which avoids a change on
-            // every call.
-            if (nv.GetZDO().GetInt(Key, -1) != idx) nv.GetZDO().Set(Key, idx);
-        }
-        private static void Recompute()
-        {
-            _next = Time.time + 1f;
-            int n = Cfg.ColorCount;
-            var ids = new List<long>();
-            var bySel = new Dictionary<long, int>();
-            foreach (var p in Player.GetAllPlayers())
-            {
-                if (p == null) continue;
-                long id = p.GetPlayerID();
-                if (id == 0 || bySel.ContainsKey(id)) continue;
-                int sel = -1;
-                // The local player's choice is read straight from config, so a change takes effect
-                // locally before it is published.
-                if (p == Player.m_localPlayer) sel = Cfg.GetBarColorIndex();
-                else { var nv = p.GetComponent<ZNetView>(); if (nv != null && nv.IsValid()) sel = nv.GetZDO().GetInt(Key, -1); }
-                // A selection outside 0..ColorCount-1 is treated as no choice.
-                if (sel < 0 || sel >= n) sel = -1;  
-                ids.Add(id); bySel[id] = sel;
-            }
-            // Sorting by id gives every client the same claimant lists in the same order.
-            ids.Sort();
-            var assigned = new Dictionary<long, int>();
-            var noChoice = new List<long>();
-            var claimed = new SortedDictionary<int, List<long>>();
-            foreach (var id in ids)
-            {
-                int sel = bySel[id];
-                if (sel < 0) { noChoice.Add(id); continue; }
-                if (!claimed.TryGetValue(sel, out var l)) { l = new List<long>(); claimed[sel] = l; }
-                l.Add(id);
-            }
-            foreach (var kv in claimed)
-            {
-                var L = kv.Value;
-                // The claimant with the lowest Mix(id, colour) wins. Example: players 5 and 9 both
-                // pick colour 2; whichever has the smaller Mix(id, 2) keeps 2, and the other joins
-                // noChoice.
-                long win = L[0]; ulong bw = Mix(win, kv.Key);
-                for (int i = 1; i < L.Count; i++) { ulong h = Mix(L[i], kv.Key); if (h < bw) { bw = h; win = L[i]; } }
-                foreach (var id in L)
-                {
-                    if (id == win) assigned[id] = kv.Key;
-                    else noChoice.Add(id);
-                }
-            }
-            var free = new List<int>();
-            // Free colours are those no winner holds.
-            for (int c = 0; c < n; c++) if (!assigned.ContainsValue(c)) free.Add(c);
-            // noChoice is ordered by Mix(id, 1), so the order in which players draw free colours
-            // is the same on every client.
-            noChoice.Sort((x, y) => Mix(x, 1).CompareTo(Mix(y, 1)));
-            foreach (var id in noChoice)
-            {
-                if (free.Count > 0)
-                {
-                    // Example: with free colours [0, 3, 4] and Mix(id, 7919) % 3 == 1, the player
-                    // gets colour 3, which is then removed from the free list.
-                    int k = (int)(Mix(id, 7919) % (ulong)free.Count);
-                    assigned[id] = free[k]; free.RemoveAt(k);
-                }
-                else
-                {
-                    // Once the free colours run out, a player falls back to their own selection
-                    // even if it is taken, or to 0 if they made none, so colours repeat when
-                    // players outnumber ColorCount.
-                    int sel = bySel[id];
-                    assigned[id] = sel >= 0 ? sel : 0;  
-                }
-            }
-            _assigned = assigned;
-        }
-        internal static bool TryGet(long playerId, out Color color)
-        {
-            // Recomputation is lazy and happens at most once per second, when a colour is asked
-            // for.
-            if (Time.time >= _next) Recompute();
-            if (_assigned.TryGetValue(playerId, out int idx)) { color = Cfg.ColorAt(idx); return true; }
-            color = Color.white; return false;
-        }
-    }
+        static bool _broken;
+        static bool _kbBroken;
 
-    /// <summary>
-    /// Limits how many tame health bars are shown, nearest first. Bars already shown get extra
-    /// distance and rank slack so they don't flicker at the edges.
-    /// </summary>
-    internal static class HudBudget
-    {
-        private static readonly HashSet<Character> Allowed = new HashSet<Character>();
-        private static readonly List<Cand> Tmp = new List<Cand>();
-        private static float _next;
-        private struct Cand { public Character C; public float Score; public bool Keep; }
-
-        internal const float DownedShowDistance = 60f;
-
-        internal static bool ForceShow(Character c)
+        internal static bool ComboPressed(InputManager.GamepadButton button, InputManager.GamepadButton modifier)
         {
-            if (c == null || !Cfg.ShowAllDownedTimers.Value) return false;
-            if (!CompanionController.ByCharacter.TryGetValue(c, out var cc) || cc == null || !cc.IsDowned) return false;
-            var me = Player.m_localPlayer;
-            if (me == null) return false;
-            return (c.transform.position - me.transform.position).sqrMagnitude <= DownedShowDistance * DownedShowDistance;
+            if (_broken) return false;
+            try { return Query(button, modifier); }
+            catch (Exception e)
+            {
+                _broken = true;
+                TameCompanionsPlugin.Log.LogWarning(
+                    "Controller-Abfrage nicht verfuegbar, Befehle nur per Tastatur: " + e.Message);
+                return false;
+            }
         }
 
-        internal static bool IsAllowed(Character c)
+        internal static bool Held(InputManager.GamepadButton button)
         {
-            // Non-companions and untamed creatures are never limited, and with both limits off
-            // (max ≤ 0 and dist ≤ 0) every tame is allowed.
-            if (c == null || !CompanionController.ByCharacter.TryGetValue(c, out var cc) || cc == null) return true;
-            int max = Cfg.MaxTameHuds.Value;
-            float dist = Cfg.TameHudDistance.Value;
-            if (max <= 0 && dist <= 0f) return true;
-            if (!c.IsTamed()) return true;
-            var me = Player.m_localPlayer;
-            if (me == null) return true;
-            // Unscaled time keeps the 0.3 s refresh running whatever the time scale is.
-            if (Time.unscaledTime >= _next) Recompute(max, dist);
-            return Allowed.Contains(c);
+            if (_broken || button == InputManager.GamepadButton.None) return false;
+            try { return QueryHeld(button); }
+            catch { return false; }
         }
 
-        private static void Recompute(int max, float dist)
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static bool QueryHeld(InputManager.GamepadButton button)
         {
-            _next = Time.unscaledTime + 0.3f;
-            Vector3 mp = Player.m_localPlayer.transform.position;
-            Tmp.Clear();
-            var all = CompanionController.All;
-            for (int i = 0; i < all.Count; i++)
-            {
-                var cc = all[i];
-                if (cc == null || cc.Ch == null || !cc.Ch.IsTamed()) continue;
-                // When ShowAllDownedTimers is on, downed tames are left out here; ForceShow
-                // handles those within 60 units.
-                if (Cfg.ShowAllDownedTimers.Value && cc.IsDowned) continue;
-                float d = Vector3.Distance(mp, cc.transform.position);
-                bool keep = Allowed.Contains(cc.Ch);
-                // A tame already shown is kept until it is 4 units past the limit. Example: with
-                // dist 30, a shown tame at 33 stays, while a new one at 33 is excluded.
-                if (dist > 0f && d > (keep ? dist + 4f : dist)) continue;
-                // A downed tame's distance counts half, so one at 40 ranks like a healthy tame at
-                // 20.
-                Tmp.Add(new Cand { C = cc.Ch, Score = d * (cc.IsDowned ? 0.5f : 1f), Keep = keep });
-            }
-            Tmp.Sort((x, y) => x.Score.CompareTo(y.Score));
-            Allowed.Clear();
-            int budget = max > 0 ? max : int.MaxValue;
-            for (int i = 0; i < Tmp.Count; i++)
-            {
-                var c = Tmp[i];
-                // Already-shown candidates may rank up to two places past the budget. Example:
-                // with max 3, new candidates need rank 0–2 and kept ones rank 0–4, so at most five
-                // bars are shown.
-                bool take = c.Keep ? max <= 0 || i < budget + 2 : max <= 0 || i < budget;
-                if (take) Allowed.Add(c.C);
-            }
-            Tmp.Clear();
-        }
-    }
-
-    [HarmonyPatch]
-    internal static class P_EnemyHud_TestShow
-    {
-        private static System.Reflection.MethodBase TargetMethod()
-            => AccessTools.DeclaredMethod(typeof(EnemyHud), "TestShow");
-        private static bool Prepare()
-        {
-            var mi = TargetMethod() as System.Reflection.MethodInfo;
-            // The patch applies only when TestShow returns bool and takes a Character as its first
-            // parameter.
-            if (mi == null || mi.ReturnType != typeof(bool)) return false;
-            var ps = mi.GetParameters();
-            return ps.Length >= 1 && ps[0].ParameterType == typeof(Character);
+            Gamepad pad = Gamepad.current;
+            if (pad == null) return false;
+            UnityEngine.InputSystem.Controls.ButtonControl bc = Control(pad, button);
+            return bc != null && bc.isPressed;
         }
 
-        private static void Postfix(Character __0, ref bool __result)
+        internal static bool KeyModifierHeld(string modifier)
         {
-            try
+            // Empty or None means no modifier, so the call key fires alone; this is checked before
+            // _kbBroken, so that setup keeps working after a keyboard failure.
+            if (string.IsNullOrEmpty(modifier) || modifier == "None") return true;
+            if (_kbBroken) return false;
+            try { return QueryKey(modifier); }
+            catch (Exception e)
             {
-                if (!Cfg.Enabled.Value) return;
-                // ForceShow overrides the game's decision; otherwise the budget can only hide bars
-                // the game would show, never add new ones.
-                if (HudBudget.ForceShow(__0)) { __result = true; return; }
-                if (__result && !HudBudget.IsAllowed(__0)) __result = false;
+                _kbBroken = true;
+                TameCompanionsPlugin.Log.LogWarning(
+                    "Tastatur-Abfrage fuer die Zusatztaste nicht verfuegbar (CallKeyModifier = None verwenden): " + e.Message);
+                return false;
             }
-            catch { }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static bool QueryKey(string modifier)
+        {
+            Keyboard kb = Keyboard.current;
+            // With no keyboard the modifier counts as not held; any string other than Alt, Ctrl or
+            // Shift falls through to true, like None.
+            if (kb == null) return false;
+            switch (modifier)
+            {
+                case "Alt": return kb.altKey.isPressed;
+                case "Ctrl": return kb.ctrlKey.isPressed;
+                case "Shift": return kb.shiftKey.isPressed;
+            }
+            return true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static bool Query(InputManager.GamepadButton button, InputManager.GamepadButton modifier)
+        {
+            Gamepad pad = Gamepad.current;
+            if (pad == null) return false;
+            UnityEngine.InputSystem.Controls.ButtonControl btn = Control(pad, button);
+            // The main button must go down this frame, while the modifier only has to be held.
+            // Holding LeftShoulder and then pressing DPadUp fires once; holding DPadUp and then
+            // pressing LeftShoulder fires nothing.
+            if (btn == null || !btn.wasPressedThisFrame) return false;
+            if (modifier == InputManager.GamepadButton.None) return true;
+            UnityEngine.InputSystem.Controls.ButtonControl mod = Control(pad, modifier);
+            return mod != null && mod.isPressed;
+        }
+
+        /// <summary>
+        /// Triggers count as pressed past the Input System's press point; unmapped values, None
+        /// included, give null, which callers read as not pressed.
+        /// </summary>
+        static UnityEngine.InputSystem.Controls.ButtonControl Control(Gamepad pad, InputManager.GamepadButton b)
+        {
+            switch (b)
+            {
+                case InputManager.GamepadButton.DPadUp: return pad.dpad.up;
+                case InputManager.GamepadButton.DPadDown: return pad.dpad.down;
+                case InputManager.GamepadButton.DPadLeft: return pad.dpad.left;
+                case InputManager.GamepadButton.DPadRight: return pad.dpad.right;
+                case InputManager.GamepadButton.ButtonSouth: return pad.buttonSouth; // A
+                case InputManager.GamepadButton.ButtonEast: return pad.buttonEast; // B
+                case InputManager.GamepadButton.ButtonWest: return pad.buttonWest; // X
+                case InputManager.GamepadButton.ButtonNorth: return pad.buttonNorth; // Y
+                case InputManager.GamepadButton.LeftShoulder: return pad.leftShoulder;
+                case InputManager.GamepadButton.RightShoulder: return pad.rightShoulder;
+                case InputManager.GamepadButton.LeftTrigger: return pad.leftTrigger;
+                case InputManager.GamepadButton.RightTrigger: return pad.rightTrigger;
+                case InputManager.GamepadButton.LeftStickButton: return pad.leftStickButton;
+                case InputManager.GamepadButton.RightStickButton: return pad.rightStickButton;
+                case InputManager.GamepadButton.SelectButton: return pad.selectButton;
+                case InputManager.GamepadButton.StartButton: return pad.startButton;
+                default: return null;
+            }
         }
     }
 }
