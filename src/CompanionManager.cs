@@ -50,7 +50,7 @@ namespace TameCompanions
             catch { }
         }
 
-        // Feature 42: Schlachter-Dolch = Metzg-Item
+        // Schlachter-Dolch = Metzg-Item
         internal static bool IsButcherKnife(ItemDrop.ItemData w)
         {
             if (w == null || w.m_shared == null) return false;
@@ -87,7 +87,7 @@ namespace TameCompanions
                 if ((c.transform.position - here).sqrMagnitude > rsq) continue;
                 NearbyTmp.Add(c);
             }
-            // Fix 15: Liegt der Fokus des Spielers direkt auf einem Companion, wird genau
+            // Liegt der Fokus des Spielers direkt auf einem Companion, wird genau
             // diese Kreatur mitgerufen (bis zum doppelten Radius).
             try
             {
@@ -203,7 +203,7 @@ namespace TameCompanions
                 return;
             }
 
-            // Feature 45: Umschalter statt Fest-STAY. Folgt mindestens einer → alle
+            // Umschalter statt Fest-STAY. Folgt mindestens einer → alle
             // STAY; niemand folgt → alle FOLLOW.
             bool anyFollowing = false;
             for (int i = 0; i < list.Count && !anyFollowing; i++) anyFollowing = list[i].FollowsPlayer(p);
@@ -226,7 +226,7 @@ namespace TameCompanions
         internal static void ToggleSingle(CompanionController c, Player p)
         {
             if (c.IsDowned || c.ActionLocked) return;
-            // UI-H-1 (Rest): 1 s Toggle-Cooldown gegen Taste halten = Follow-Flackern.
+            // 1 s Toggle-Cooldown gegen Taste halten = Follow-Flackern.
             if (Time.time - c.LastToggle < 1.0f) return;
             c.LastToggle = Time.time;
             // Modellunabhaengig: "folgt" = hat Leader ODER haengt am Follow-Target.
@@ -312,8 +312,8 @@ namespace TameCompanions
                && k.IndexOf("BUTTON DEF", System.StringComparison.OrdinalIgnoreCase) < 0
                && !k.Contains("TC_Hint");
 
-        // Keybinder-Glyphen (Feature 12): erst der eigene Hint-Eintrag, dann die
-        // Vanilla-$KEY_Joy*-Eintraege pro konfiguriertem Button (Feature 14).
+        // Keybinder-Glyphen: erst der eigene Hint-Eintrag, dann die
+        // Vanilla-$KEY_Joy*-Eintraege pro konfiguriertem Button.
         // Kein <sprite>-Glyph -> Rueckfall auf den ShortName.
         private static string[] VanillaPadNames(string b)
         {
@@ -405,7 +405,7 @@ namespace TameCompanions
             return hasMod ? (PadName(mod) + " + " + name) : name;
         }
 
-        // Fix Feature 20: Ergebnis cachen (0.5 s bzw. bis Eingabegeraet wechselt).
+        // Ergebnis cachen (0.5 s bzw. bis Eingabegeraet wechselt).
         private static float _hintAt = -99f; private static bool _hintPad = false;
         private static string _hintGroup = ""; private static string _hintCall = "";
 
@@ -423,15 +423,15 @@ namespace TameCompanions
             return followsYou ? (_hintGroup + _hintCall) : _hintGroup;
         }
 
-        // Feature 28: Tastenkürzel GELB kolorieren.
+        // Tastenkürzel GELB kolorieren.
         internal static string WrapHint(string hint)
         {
-            if (hint != null && hint.Contains("<sprite")) // Glyphe einzeln (Feature 29)
-                return hint + " ";                    // nackt (Feature 32)
+            if (hint != null && hint.Contains("<sprite")) // Glyphe einzeln
+                return hint + " ";                    // nackt
             return "[<color=yellow><b>" + hint + "</b></color>] "; // Klammern nur hier fürs Tastenkürzel
         }
 
-        // Feature 11: freier Stand (Kapsel frei von soliden Collidern).
+        // Freier Stand (Kapsel frei von soliden Collidern).
         internal static bool IsFreeSpot(Vector3 feet, float radius)
         {
             try
@@ -449,7 +449,7 @@ namespace TameCompanions
         internal static bool TakenByTame(Vector3 pos, CompanionController self, float radius)
             => Taken(pos, self, radius);
 
-        // F10: nur explizite TeleportWorld/Teleport-Komponenten blockieren das Abstellen.
+        // Nur explizite TeleportWorld/Teleport-Komponenten blockieren das Abstellen.
         private static readonly Collider[] PortalHits = new Collider[16];
         private static int _pieceMask = -1;
         internal static bool NearPortal(Vector3 pos, float range)
@@ -586,7 +586,7 @@ namespace TameCompanions
             try
             {
                 if (IsAreaReadyMethod == null || ZNetScene.instance == null) return true;
-                // Fix 12: Ergebnis (0.4 s/64 m) cachen — sonst Reflection pro Aufruf.
+                // Ergebnis (0.4 s/64 m) cachen — sonst Reflection pro Aufruf.
                 int qx = Mathf.FloorToInt((pos.x + 32f) / 64f);
                 int qz = Mathf.FloorToInt((pos.z + 32f) / 64f);
                 if (qx == _arX && qz == _arZ
@@ -598,7 +598,7 @@ namespace TameCompanions
             catch { return true; }
         }
 
-        // Recall-Timing (Fix 12): Sweeps nach Ankunft bei 0/4.5/8 s,
+        // Recall-Timing: Sweeps nach Ankunft bei 0/4.5/8 s,
         // nach Respawn bei 3/4/8 s.
         internal const string RecallRpc = "TC_Recall";
         internal const string RecallRetryRpc = "TC_RecallRetry";
@@ -608,8 +608,8 @@ namespace TameCompanions
         private static Coroutine _recallRoutine;
         private static float _holdUntil;
 
-        // Fix 12: Portal-Haltung NUR fuer den lokalen Spieler.
-        // Fix 24 (Abschluss-Review): nur Choreografie-Zuege halten, keine zweite
+        // Portal-Haltung NUR fuer den lokalen Spieler.
+        // Nur Choreografie-Zuege halten, keine zweite
         // Bewegungsquelle mehr daneben.
         internal static bool PortalHold(Player leader)
         {
@@ -625,7 +625,7 @@ namespace TameCompanions
             {
                 var mono = TameCompanionsPlugin.Instance;
                 if (mono == null || p == null) return;
-                // Fix 13: genau eine Timing-Choreografie — neuer Zug bricht den
+                // Genau eine Timing-Choreografie — neuer Zug bricht den
                 // alten ab.
                 if (_recallRoutine != null) mono.StopCoroutine(_recallRoutine);
                 _recallRoutine = mono.StartCoroutine(RecallRoutine(p, respawn));
@@ -657,7 +657,7 @@ namespace TameCompanions
                 float waited = 0f;
                 while (p != null && waited < 8f)
                 {
-                    // Fix 24 (Abschluss-Review): laufend Haltung erneuern.
+                    // Laufend Haltung erneuern.
                     _holdUntil = Time.time + 1.0f;
                     var d = p.transform.position - arrival;
                     d.y = 0f;
@@ -678,7 +678,7 @@ namespace TameCompanions
                 if (p == null || p != Player.m_localPlayer || p.IsDead()) yield break;
                 bool tp = false; try { tp = p.IsTeleporting(); } catch { }
                 if (tp) yield break; // neuer Teleport aktiv — dessen Routine uebernimmt
-                SendRecall(p, i > 0); // Fix 12: ab dem Nachzuegler strenger Radius
+                SendRecall(p, i > 0); // ab dem Nachzuegler strenger Radius
             }
         }
 
@@ -718,13 +718,13 @@ namespace TameCompanions
                 if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
                 // Schalter-Off = kein Recall.
                 if (!Cfg.Enabled.Value) return;
-                float now = Time.realtimeSinceStartup; // SVR-6
+                float now = Time.realtimeSinceStartup;
                 if (LastSweep.TryGetValue(leaderId, out float last) && now - last < 0.75f) return;
                 LastSweep[leaderId] = now;
                 var idObj = ObjectsById?.GetValue(ZDOMan.instance);
                 var dict = idObj as System.Collections.IDictionary;
                 if (dict == null) return;
-                // Fix 12: Ziel im Dungeon per Y erkennen (Dungeon-Y > 3000 m),
+                // Ziel im Dungeon per Y erkennen (Dungeon-Y > 3000 m),
                 // dort den eigenen Radius nehmen.
                 bool dest = pos.y > 3000f;
                 float minDist = Cfg.NoTeleportNear.Value;
@@ -734,7 +734,7 @@ namespace TameCompanions
                 var targets = new System.Collections.Generic.List<ZDO>();
                 foreach (var obj in dict.Values)
                 {
-                    // Anordnungsrecall (Fix 11): exakt Begleiter DIESES Spielers
+                    // Anordnungsrecall: exakt Begleiter DIESES Spielers
                     // (Leader-ID). Begleiter anderer Spieler werden nicht angefasst.
                     if (obj is ZDO zdo)
                     {
@@ -750,7 +750,7 @@ namespace TameCompanions
                     }
                 }
 
-                // Fix 12: Jeder Tame bekommt einen eigenen Platz (golden-angle Ring).
+                // Jeder Tame bekommt einen eigenen Platz (golden-angle Ring).
                 for (int i = 0; i < targets.Count; i++)
                 {
                     var z = targets[i];
@@ -758,7 +758,7 @@ namespace TameCompanions
                     float dist = Mathf.Min(3f + 0.25f * i, 6f);
                     Vector3 dest2 = pos + Quaternion.AngleAxis(ang, Vector3.up) * Vector3.forward * dist + Vector3.up * 0.5f;
                     z.SetOwner(ZDOMan.GetSessionID());
-                    z.Set("TC_Snap", true); // Begleiter setzt am Boden unter sich neu auf (Fix 12)
+                    z.Set("TC_Snap", true); // Begleiter setzt am Boden unter sich neu auf
                     z.SetPosition(dest2);
                     z.SetOwner(0L);
                 }

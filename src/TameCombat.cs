@@ -159,7 +159,7 @@ namespace TameCompanions
             return Vector3.Distance(t.transform.position, _c.transform.position) - r;
         }
 
-        // BVP-141: zuerst die Waffe des Begleiters, dann der Faehigkeitswert.
+        // Zuerst die Waffe des Begleiters, dann der Faehigkeitswert.
         internal float CurrentReach()
         {
             try
@@ -265,7 +265,7 @@ namespace TameCompanions
             return best;
         }
 
-        // BVP-146: wiederholt verworfenes Ziel bleibt laenger gesperrt.
+        // Wiederholt verworfenes Ziel bleibt laenger gesperrt.
         private void Drop(Character t, float seconds, string why)
         {
             if (t != null && seconds >= 8f)
@@ -405,7 +405,7 @@ namespace TameCompanions
             }
         }
 
-        // BVP-144: nur direkt am Mob zaehlt, nicht die ganze Formation im Nahraum.
+        // Nur direkt am Mob zaehlt, nicht die ganze Formation im Nahraum.
         private CompanionController TouchingPeer(Character t)
         {
             // Returns the first other companion fighting the same target whose horizontal gap is
@@ -619,7 +619,7 @@ namespace TameCompanions
             bestScore = d;
         }
 
-        // BVP-131: nur etwas, wenn das normale Heranfuehren fehlt oder festsitzt.
+        // Nur etwas, wenn das normale Heranfuehren fehlt oder festsitzt.
         internal bool SurroundStep(float dt)
         {
             if (!On || !Cfg.SurroundEnabled.Value || !AiAccess.CanMoveTo || _c.Calm) { SlotActive = false; return false; }
@@ -674,7 +674,7 @@ namespace TameCompanions
             return working;
         }
 
-        // BVP-134: übernimmt getroffene Begleiter, nicht FollowRegroupVP/Aufstellung.
+        // Übernimmt getroffene Begleiter, nicht FollowRegroupVP/Aufstellung.
         internal bool HoldEngaged(float dt)
         {
             if (!On || !AiAccess.CanMoveTo || _c.SurvivalOverride) return false;
