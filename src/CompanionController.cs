@@ -66,8 +66,8 @@ namespace TameCompanions
         /// </summary>
         internal static readonly Dictionary<Character, CompanionController> ByCharacter = new Dictionary<Character, CompanionController>();
         internal static readonly Dictionary<BaseAI, CompanionController> ByAi = new Dictionary<BaseAI, CompanionController>();
-        internal static readonly int H_Leader = "TC_Leader".GetStableHashCode();
-        private static readonly int H_DownLeft = "TC_DownLeft".GetStableHashCode();
+        internal static readonly int H_Leader = K_Leader.GetStableHashCode();
+        private static readonly int H_DownLeft = K_DownLeft.GetStableHashCode();
         /// <summary>
         /// Key holding the leader's player name, written by SetFollow next to the numeric leader
         /// id.
@@ -1676,7 +1676,7 @@ namespace TameCompanions
         {
             if (Nv == null || !Nv.IsValid()) return null;
             if (Nv.IsOwner()) return Ai.GetTargetCreature();
-            ZDOID z = Nv.GetZDO().GetZDOID("TC_Tgt");
+            ZDOID z = Nv.GetZDO().GetZDOID(TameCombat.K_Target);
             if (z != _engId || Time.time - _engAt > 2f)
             {
                 _engId = z; _engAt = Time.time;

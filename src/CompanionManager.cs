@@ -375,7 +375,8 @@ namespace TameCompanions
                 KeyCode c = Cfg.CommandAllKey.Value;
                 return c.ToString();
             }
-            return PadCombo("TC_HintMain", Cfg.CommandAllPad.Value, "TC_HintMod", Cfg.CommandAllPadModifier.Value);
+            return PadCombo(TameCompanionsPlugin.HintMainName, Cfg.CommandAllPad.Value,
+                TameCompanionsPlugin.HintModName, Cfg.CommandAllPadModifier.Value);
         }
 
         internal static string CallKeyHint()
@@ -388,7 +389,8 @@ namespace TameCompanions
                 string key = Cfg.CallKey.Value.ToString();
                 return string.IsNullOrEmpty(mod) || mod == "None" ? key : mod + " + " + key;
             }
-            return PadCombo("TC_HintCallMain", Cfg.CallPad.Value, "TC_HintCallMod", Cfg.CallPadModifier.Value);
+            return PadCombo(TameCompanionsPlugin.HintCallMainName, Cfg.CallPad.Value,
+                TameCompanionsPlugin.HintCallModName, Cfg.CallPadModifier.Value);
         }
 
         // Gamepad-Kombination: Modifier-Glyphe + Main-Glyphe.
@@ -758,7 +760,7 @@ namespace TameCompanions
                     float dist = Mathf.Min(3f + 0.25f * i, 6f);
                     Vector3 dest2 = pos + Quaternion.AngleAxis(ang, Vector3.up) * Vector3.forward * dist + Vector3.up * 0.5f;
                     z.SetOwner(ZDOMan.GetSessionID());
-                    z.Set("TC_Snap", true); // Begleiter setzt am Boden unter sich neu auf
+                    z.Set(CompanionController.K_Snap, true); // Begleiter setzt am Boden unter sich neu auf
                     z.SetPosition(dest2);
                     z.SetOwner(0L);
                 }

@@ -203,7 +203,7 @@ namespace TameCompanions
                 {
                     // Away once the leader has covered enough ground from
                     // where it stood still.
-                    float t = (g.Close ? 1.5f : Mathf.Max(2f, Cfg.FollowStartDistance.Value))
+                    float t = (g.Close ? CallCommand.CloseStart : Mathf.Max(2f, Cfg.FollowStartDistance.Value))
                         * (lp.y > 3000f ? 0.6f : 1f);
                     // Example: FollowStartDistance 4 gives a threshold of 4 and a setting of 1 is
                     // raised to 2; above height 3000 a threshold of 4 becomes 2.4, and close
@@ -296,15 +296,15 @@ namespace TameCompanions
         /// </summary>
         internal static float FollowDist(long leaderId)
         {
-            return IsClose(leaderId) ? 0.7f : Cfg.FollowStopDistance.Value;
+            return IsClose(leaderId) ? CallCommand.CloseFollow : Cfg.FollowStopDistance.Value;
         }
         internal static float Space(long leaderId)
         {
-            return IsClose(leaderId) ? 0.3f : Cfg.PersonalSpace.Value;
+            return IsClose(leaderId) ? CallCommand.CloseSpace : Cfg.PersonalSpace.Value;
         }
         internal static float StartDist(long leaderId)
         {
-            return IsClose(leaderId) ? 1.5f : Cfg.FollowStartDistance.Value;
+            return IsClose(leaderId) ? CallCommand.CloseStart : Cfg.FollowStartDistance.Value;
         }
 
         // True when there is no group for the leader.
@@ -338,11 +338,11 @@ namespace TameCompanions
             heading = g.Heading;
 
             float sk = leader.transform.position.y > 3000f ? 0.6f : 1f;
-            float gap = g.Close ? 0.25f : Mathf.Max(0.3f, Cfg.FormationGap.Value);
+            float gap = g.Close ? CallCommand.CloseGap : Mathf.Max(0.3f, Cfg.FormationGap.Value);
             float pitch = 2f * g.MaxRadius + gap;
             float lat = Mathf.Max(g.Close ? 1.0f : 1.3f, pitch * (narrow ? 0.95f : 0.8f));
             // The first rank stands at the stop distance plus the body radius.
-            float rowBack = ((g.Close ? 0.7f : Cfg.FollowStopDistance.Value) + g.MaxRadius) * sk;
+            float rowBack = ((g.Close ? CallCommand.CloseFollow : Cfg.FollowStopDistance.Value) + g.MaxRadius) * sk;
             // Ranks hold 4 for up to 7 followers, else ceil(sqrt n)+1 within 4 to 7, so 20
             // followers give 6; the first rank holds at most 3 or 4, and narrow ways use single
             // file below 7 followers and pairs from 7.

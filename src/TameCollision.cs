@@ -127,7 +127,7 @@ namespace TameCompanions
                 Bounds bounds = own.bounds;
                 // Expand grows the size by 0.4, so 0.2 per side: an x span of 0 to 1 becomes -0.2
                 // to 1.2.
-                bounds.Expand(0.4f);
+                bounds.Expand(Margin * 2f);
                 for (int j = 0; j < theirs.Count; j++)
                 {
                     Collider theirCol = theirs[j];

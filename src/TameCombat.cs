@@ -202,7 +202,7 @@ namespace TameCompanions
             if (leaderUid == 0L) return false;
             Player leader = CompanionController.FindPlayer(leaderUid);
             if (leader == null) return false;
-            try { _called = CallCommand.RecentlyCalled(leader, 4f); } catch { _called = false; }
+            try { _called = CallCommand.RecentlyCalled(leader, CallCommand.DisengageSeconds); } catch { _called = false; }
             return _called;
         }
 

@@ -333,8 +333,8 @@ namespace TameCompanions
             {
                 if (ZRoutedRpc.instance != null)
                 {
-                    ZRoutedRpc.instance.Register<long, Vector3>("TC_Recall", CompanionManager.RPC_Recall);
-                    ZRoutedRpc.instance.Register<long, Vector3>("TC_RecallRetry", CompanionManager.RPC_RecallRetry);
+                    ZRoutedRpc.instance.Register<long, Vector3>(CompanionManager.RecallRpc, CompanionManager.RPC_Recall);
+                    ZRoutedRpc.instance.Register<long, Vector3>(CompanionManager.RecallRetryRpc, CompanionManager.RPC_RecallRetry);
                 }
             }
             catch (Exception e) { TameCompanionsPlugin.WarnOnce("RPC-Registrierung", "RPC-Registrierung: " + e.Message); }
