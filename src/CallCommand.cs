@@ -6,6 +6,7 @@
  * m, measured horizontally, of where it was made. Followers are the valid, tamed, not-downed
  * entries of CompanionController.All whose LeaderId equals the player's id.
  */
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -76,7 +77,7 @@ namespace TameCompanions
             ZNetView nv = p.GetComponent<ZNetView>();
             // Only the owner of the player's network object writes its ZDO.
             if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;
-            System.Collections.Generic.List<CompanionController> followers = Followers(p);
+            List<CompanionController> followers = Followers(p);
             if (Cfg.CommandGesture.Value)
             {
                 try { if (!p.InEmote()) p.StartEmote("comehere", true); }
@@ -106,19 +107,17 @@ namespace TameCompanions
             if (z.GetLong(H_CallAt, 0L) != 0L) z.Set(H_CallAt, 0L);
         }
 
-        private static System.Collections.Generic.List<CompanionController> Followers(Player p)
+        private static List<CompanionController> Followers(Player p)
         {
-            System.Collections.Generic.List<CompanionController> r = new System.Collections.Generic.List<CompanionController>();
+            List<CompanionController> r = new List<CompanionController>();
             // Followers are matched by comparing this player id with each companion's LeaderId.
             long owner = p.GetPlayerID();
-            System.Collections.Generic.List<CompanionController> all = CompanionController.All;
-            int i = 0;
-            while (i < all.Count)
+            List<CompanionController> all = CompanionController.All;
+            for (int i = 0; i < all.Count; i++)
             {
                 CompanionController c = all[i];
-                if (c != null && c.Nv != null && c.Nv.IsValid() && c.Ch != null && c.Ch.IsTamed() && !c.IsDowned)
-                    if (c.LeaderId == owner) r.Add(c);
-                i++;
+                if (c != null && c.Nv != null && c.Nv.IsValid() && c.Ch != null && c.Ch.IsTamed() && !c.IsDowned
+                    && c.LeaderId == owner) r.Add(c);
             }
             return r;
         }
@@ -126,8 +125,8 @@ namespace TameCompanions
         /// <summary>
         /// A stable hash is used so that every client derives the same ZDO keys.
         /// </summary>
-        private static readonly int H_CallAt = StringExtensionMethods.GetStableHashCode(K_CallAt);
-        private static readonly int H_CallPos = StringExtensionMethods.GetStableHashCode(K_CallPos);
+        private static readonly int H_CallAt = K_CallAt.GetStableHashCode();
+        private static readonly int H_CallPos = K_CallPos.GetStableHashCode();
         /// <summary>
         /// Starts at -99 so the first call is never debounced.
         /// </summary>

@@ -595,11 +595,11 @@ namespace TameCompanions
             // beim Ausweichen kein Kampf
             if (!_escaping && Combat != null)
             {
-                long lidC = LeaderId;
-                Player leaC = lidC != 0L ? FindPlayer(lidC) : null;
-                bool ready = leaC != null && !leaC.IsDead()
+                long lid = LeaderId;
+                Player leader = lid != 0L ? FindPlayer(lid) : null;
+                bool ready = leader != null && !leader.IsDead()
                     && !Aboard && !Tm.HaveRider();
-                Combat.Tick(dt, ready, leaC);
+                Combat.Tick(dt, ready, leader);
             }
         }
 
@@ -620,10 +620,10 @@ namespace TameCompanions
 
         internal bool FollowsPlayer(Player p)
         {
-            long l = LeaderId;
+            long lid = LeaderId;
             // With a stored leader id every client can answer; without one only the owner knows
             // the AI's follow target.
-            if (l != 0) return l == p.GetPlayerID();
+            if (lid != 0) return lid == p.GetPlayerID();
             // Vanilla-Folge ohne Spieler-ID: nur der Owner-Client kennt das Ziel
             return Nv.IsOwner() && Ai.GetFollowTarget() == p.gameObject;
         }

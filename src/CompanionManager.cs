@@ -372,8 +372,7 @@ namespace TameCompanions
             try { pad = ZInput.IsGamepadActive(); } catch { }
             if (!pad)
             {
-                KeyCode c = Cfg.CommandAllKey.Value;
-                return c.ToString();
+                return Cfg.CommandAllKey.Value.ToString();
             }
             return PadCombo(TameCompanionsPlugin.HintMainName, Cfg.CommandAllPad.Value,
                 TameCompanionsPlugin.HintModName, Cfg.CommandAllPadModifier.Value);
@@ -665,9 +664,9 @@ namespace TameCompanions
                     d.y = 0f;
                     // > 3 m bewegt und Welt drunter bereit -> weiter
                     if (d.sqrMagnitude >= 9f && AreaReady(p.transform.position)) break;
-                    bool tp2 = false;
-                    try { tp2 = p.IsTeleporting(); } catch { }
-                    if (tp2 || p.IsDead()) yield break;
+                    bool tp = false;
+                    try { tp = p.IsTeleporting(); } catch { }
+                    if (tp || p.IsDead()) yield break;
                     waited += 0.1f;
                     yield return new WaitForSeconds(0.1f);
                 }
@@ -723,14 +722,13 @@ namespace TameCompanions
                 float now = Time.realtimeSinceStartup;
                 if (LastSweep.TryGetValue(leaderId, out float last) && now - last < 0.75f) return;
                 LastSweep[leaderId] = now;
-                var idObj = ObjectsById?.GetValue(ZDOMan.instance);
-                var dict = idObj as System.Collections.IDictionary;
+                var dict = ObjectsById?.GetValue(ZDOMan.instance) as System.Collections.IDictionary;
                 if (dict == null) return;
                 // Ziel im Dungeon per Y erkennen (Dungeon-Y > 3000 m),
                 // dort den eigenen Radius nehmen.
-                bool dest = pos.y > 3000f;
+                bool inDungeon = pos.y > 3000f;
                 float minDist = Cfg.NoTeleportNear.Value;
-                if (retry) minDist = Mathf.Max(minDist, dest
+                if (retry) minDist = Mathf.Max(minDist, inDungeon
                     ? Cfg.DungeonTeleportDistance.Value
                     : Cfg.TeleportDistance.Value);
                 var targets = new System.Collections.Generic.List<ZDO>();
@@ -742,7 +740,7 @@ namespace TameCompanions
                     {
                         if (zdo.GetLong(CompanionController.H_Leader, 0L) != leaderId) continue;
                         if (Vector3.Distance(zdo.GetPosition(), pos) < minDist) continue;
-                        if (dest)
+                        if (inDungeon)
                         {
                             if (!Cfg.FollowDungeons.Value) continue;
                             GameObject peek = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
@@ -758,10 +756,10 @@ namespace TameCompanions
                     var z = targets[i];
                     float ang = i * 137.5f;
                     float dist = Mathf.Min(3f + 0.25f * i, 6f);
-                    Vector3 dest2 = pos + Quaternion.AngleAxis(ang, Vector3.up) * Vector3.forward * dist + Vector3.up * 0.5f;
+                    Vector3 dest = pos + Quaternion.AngleAxis(ang, Vector3.up) * Vector3.forward * dist + Vector3.up * 0.5f;
                     z.SetOwner(ZDOMan.GetSessionID());
                     z.Set(CompanionController.K_Snap, true); // Begleiter setzt am Boden unter sich neu auf
-                    z.SetPosition(dest2);
+                    z.SetPosition(dest);
                     z.SetOwner(0L);
                 }
 

@@ -67,7 +67,7 @@ namespace TameCompanions
         /// Sorting by stable key gives each follower the same slot whatever order
         /// CompanionController.All lists them in.
         /// </summary>
-        private static readonly System.Comparison<CompanionController> ById = (a, b) =>
+        private static readonly System.Comparison<CompanionController> ByStableKey = (a, b) =>
         {
             // Order by the creature's stable key, then by instance id.
             long ka = a.StableKey, kb = b.StableKey;
@@ -132,7 +132,7 @@ namespace TameCompanions
                 g.Members.Add(c);
                 if (c.BodyRadius > maxR) maxR = c.BodyRadius;
             }
-            g.Members.Sort(ById);
+            g.Members.Sort(ByStableKey);
             for (int i = 0; i < g.Members.Count; i++) g.Index[g.Members[i]] = i;
             // Example: radii 0.3 and 0.9 give 0.9; radii all below 0.4 give 0.4; a 3.0 body is
             // capped at 2.5.
@@ -172,9 +172,9 @@ namespace TameCompanions
             float dt = now - g.SampleTime;
             if (dt < 0.2f) return;
 
-            Vector3 bit = lp - g.SamplePos;
-            bit.y = 0f;
-            float inst = bit.magnitude / dt;
+            Vector3 moved = lp - g.SamplePos;
+            moved.y = 0f;
+            float inst = moved.magnitude / dt;
             // Speed moves 60 percent of the way to the new reading: from 0 with an instant 5 it
             // becomes 3, then 4.2 if 5 repeats.
             g.Speed = Mathf.Lerp(g.Speed, inst, 0.6f);
@@ -203,14 +203,14 @@ namespace TameCompanions
                 {
                     // Away once the leader has covered enough ground from
                     // where it stood still.
-                    float t = (g.Close ? CallCommand.CloseStart : Mathf.Max(2f, Cfg.FollowStartDistance.Value))
+                    float threshold = (g.Close ? CallCommand.CloseStart : Mathf.Max(2f, Cfg.FollowStartDistance.Value))
                         * (lp.y > 3000f ? 0.6f : 1f);
                     // Example: FollowStartDistance 4 gives a threshold of 4 and a setting of 1 is
                     // raised to 2; above height 3000 a threshold of 4 becomes 2.4, and close
                     // follow uses 1.5.
                     Vector3 d = lp - g.RestAnchor;
                     d.y = 0f;
-                    if (d.sqrMagnitude > t * t) g.Away = true;
+                    if (d.sqrMagnitude > threshold * threshold) g.Away = true;
                 }
                 else if (g.TrailN == g.Trail.Length)
                 {
@@ -264,13 +264,13 @@ namespace TameCompanions
                 g.NextNarrow = now + 1f;
                 // Above height 3000 the way always counts as narrow; below it a measured width
                 // under NarrowWidth plus 0.5 does, and a failed measurement counts as wide.
-                bool tw = lp.y > 3000f;
-                if (!tw)
+                bool narrow = lp.y > 3000f;
+                if (!narrow)
                 {
-                    try { tw = PassThrough.Width(lp) < Cfg.NarrowWidth.Value + 0.5f; }
-                    catch { tw = false; }
+                    try { narrow = PassThrough.Width(lp) < Cfg.NarrowWidth.Value + 0.5f; }
+                    catch { narrow = false; }
                 }
-                g.Narrow = tw;
+                g.Narrow = narrow;
             }
         }
 
@@ -337,39 +337,39 @@ namespace TameCompanions
             narrow = g.Narrow;
             heading = g.Heading;
 
-            float sk = leader.transform.position.y > 3000f ? 0.6f : 1f;
+            float depthScale = leader.transform.position.y > 3000f ? 0.6f : 1f;
             float gap = g.Close ? CallCommand.CloseGap : Mathf.Max(0.3f, Cfg.FormationGap.Value);
             float pitch = 2f * g.MaxRadius + gap;
             float lat = Mathf.Max(g.Close ? 1.0f : 1.3f, pitch * (narrow ? 0.95f : 0.8f));
             // The first rank stands at the stop distance plus the body radius.
-            float rowBack = ((g.Close ? CallCommand.CloseFollow : Cfg.FollowStopDistance.Value) + g.MaxRadius) * sk;
+            float rowBack = ((g.Close ? CallCommand.CloseFollow : Cfg.FollowStopDistance.Value) + g.MaxRadius) * depthScale;
             // Ranks hold 4 for up to 7 followers, else ceil(sqrt n)+1 within 4 to 7, so 20
             // followers give 6; the first rank holds at most 3 or 4, and narrow ways use single
             // file below 7 followers and pairs from 7.
             int perRow = n <= 7 ? 4 : Mathf.Clamp(Mathf.CeilToInt(Mathf.Sqrt(n)) + 1, 4, 7);
-            int rowCap = narrow
+            int firstRowCap = narrow
                 ? (n >= 7 ? 2 : 1)
                 : Mathf.Min(perRow, n <= 7 ? 3 : 4);
-            int perRowNarrow = narrow
+            int laterRowCap = narrow
                 ? (n >= 7 ? 2 : 1)
                 : perRow;
             int row = 0;
             int placed = 0;
-            int take = rowCap;
+            int take = firstRowCap;
             // Walks rank by rank until reaching the one that holds index i; placed counts the
             // followers in earlier ranks.
             while (i >= placed + take)
             {
                 placed += take;
                 row++;
-                take = perRowNarrow;
+                take = laterRowCap;
             }
             int inRow = Mathf.Min(take, n - placed);
             int idx = i - placed;
             // Example: 5 followers, MaxRadius 0.5, gap 0.5, stop distance 2, not narrow: pitch
             // 1.5, lat 1.3, rowBack 2.5, first rank 3 then 4. Index 4 is second of 2 in rank 1, so
             // back is 3.8 and side is 0.75 plus the 0.375 quarter pitch, 1.125.
-            back = rowBack + row * lat * sk;
+            back = rowBack + row * lat * depthScale;
             side = (idx - (inRow - 1) * 0.5f) * pitch;
             // Odd ranks are shifted a quarter pitch outside narrow ways.
             if (!narrow && row % 2 == 1) side += pitch * 0.25f;

@@ -262,7 +262,7 @@ namespace TameCompanions
             for (int i = 0; i < all.Count; i++)
             {
                 EffectArea ea = all[i];
-                if (ea == null || ea.isActiveAndEnabled == false) continue;
+                if (ea == null || !ea.isActiveAndEnabled) continue;
                 // An area is kept if it has the Burning type flag or its status effect is judged
                 // harmful.
                 if ((ea.m_type & EffectArea.Type.Burning) == 0

@@ -92,8 +92,8 @@ namespace TameCompanions
             if (choice != "Auto")
             {
                 // A configured name not found in Order falls back to index 0, English.
-                int explicit_ = System.Array.IndexOf(Order, choice);
-                return explicit_ >= 0 ? explicit_ : 0;
+                int idx = System.Array.IndexOf(Order, choice);
+                return idx >= 0 ? idx : 0;
             }
 
             try

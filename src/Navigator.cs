@@ -366,7 +366,7 @@ namespace TameCompanions
                 // The obstacle mask leaves out terrain, so the ground along the line is sampled:
                 // steep, dropping or rising ground is refused, and for non-swimmers ground below
                 // the water level too.
-                bool ash = !CanSwim();
+                bool noSwim = !CanSwim();
                 // Without a zone system the level is -1000, so the water check never refuses.
                 float waterY = ZoneSystem.instance != null
                     ? ZoneSystem.instance.m_waterLevel : -1000f;
@@ -374,8 +374,7 @@ namespace TameCompanions
                 // between both ends.
                 for (int i = 1; i <= 3; i++)
                 {
-                    float s = i / 4f;
-                    Vector3 sample = Vector3.Lerp(p, goal, s);
+                    Vector3 sample = Vector3.Lerp(p, goal, i / 4f);
                     float expect = sample.y;
                     // The ray starts 3 m above the higher end and reaches 12 m down; finding no
                     // ground refuses the line.
@@ -390,7 +389,7 @@ namespace TameCompanions
                     // 9 (3 m below) is refused.
                     if (expect - floor.point.y > 2.5f) return false;
                     if (floor.point.y - expect > 2f) return false;
-                    if (ash && floor.point.y < waterY - 0.4f) return false;
+                    if (noSwim && floor.point.y < waterY - 0.4f) return false;
                 }
             }
             catch { return false; }

@@ -89,7 +89,7 @@ namespace TameCompanions
             out Vector3 pos)
         {
             pos = Vector3.zero;
-            Vector3 ll = leader.transform.position;
+            Vector3 lp = leader.transform.position;
             // Example: an instance id of -12345 gives 12345 % 9 = 6, so the first ray of every
             // ring points at 240 degrees.
             int phase = Mathf.Abs(self.GetInstanceID()) % 9;
@@ -98,8 +98,8 @@ namespace TameCompanions
             for (int k = 0; k < 9; k++)
             {
                 float a = ((phase + k) % 9) * 40f;
-                Vector3 o = Quaternion.AngleAxis(a, Vector3.up) * Vector3.forward * ring;
-                Vector3 orig = ll + o + Vector3.up * 2.5f;
+                Vector3 offset = Quaternion.AngleAxis(a, Vector3.up) * Vector3.forward * ring;
+                Vector3 orig = lp + offset + Vector3.up * 2.5f;
                 int n = Physics.RaycastNonAlloc(orig, Vector3.down, Hits, 5f,
                     Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                 bool got = false;
@@ -111,7 +111,7 @@ namespace TameCompanions
                     // treated as standable.
                     if (h.collider == null || h.normal.y < 0.6f) continue;
                     if (h.collider.GetComponentInParent<Ship>() != ship) continue;
-                    if (h.point.y < ll.y - 1.2f || h.point.y > ll.y + 1.2f) continue;
+                    if (h.point.y < lp.y - 1.2f || h.point.y > lp.y + 1.2f) continue;
                     // The nearest qualifying hit is the highest surface under the ray within the
                     // band, so an upper deck wins over a lower one.
                     if (!got || h.distance < hit.distance) { hit = h; got = true; }
@@ -123,12 +123,12 @@ namespace TameCompanions
                     hit.point + Vector3.up * 1.6f, Physics.DefaultRaycastLayers,
                     QueryTriggerInteraction.Ignore)) continue;
                 bool blocked = false;
-                foreach (CompanionController o2 in CompanionController.All)
+                foreach (CompanionController other in CompanionController.All)
                 {
-                    if (o2 == null || o2 == self) continue;
+                    if (other == null || other == self) continue;
                     // A squared distance under 1 means another companion already stands within 1
                     // unit of the candidate point.
-                    if ((o2.transform.position - p).sqrMagnitude < 1.0f) { blocked = true; break; }
+                    if ((other.transform.position - p).sqrMagnitude < 1.0f) { blocked = true; break; }
                 }
                 if (blocked) continue;                 // someone's already on the spot
                 pos = p;

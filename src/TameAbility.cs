@@ -36,8 +36,8 @@ namespace TameCompanions
                 {
                     Scan(hum.m_defaultItems, ref reach, ref a.Ranged);
                     Scan(hum.m_randomWeapon, ref reach, ref a.Ranged);
-                    ItemDrop.ItemData wi = hum.GetCurrentWeapon();
-                    if (wi != null) Read(wi.m_shared, ref reach, ref a.Ranged);
+                    ItemDrop.ItemData weapon = hum.GetCurrentWeapon();
+                    if (weapon != null) Read(weapon.m_shared, ref reach, ref a.Ranged);
                 }
             }
             catch { }

@@ -62,7 +62,7 @@ namespace TameCompanions
             // If the lookup throws, Tmp stays empty and so does the cache.
             try
             {
-                ((Component)_c).GetComponentsInChildren<Collider>(false, Tmp);
+                _c.GetComponentsInChildren(false, Tmp);
             }
             catch
             {

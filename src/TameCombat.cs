@@ -217,8 +217,7 @@ namespace TameCompanions
             if (!On) return found;
             if (Called()) return null;
 
-            MonsterAI ai = _c.Ai;
-            Character keep = ai.GetTargetCreature();
+            Character keep = _c.Ai.GetTargetCreature();
             string why;
             if (Cfg.TargetStickiness.Value && keep != null && keep != found && !Blacklisted(keep)
                 && CanEngage(keep, out why, false) && BaseAI.IsEnemy(_c.Ch, keep))
@@ -450,8 +449,7 @@ namespace TameCompanions
                 return;
             }
 
-            MonsterAI ai = _c.Ai;
-            Character current = ai.GetTargetCreature();
+            Character current = _c.Ai.GetTargetCreature();
             long leaderUid = _c.LeaderId;
             Player leader = leaderUid != 0L ? CompanionController.FindPlayer(leaderUid) : null;
             // The leader is ignored for assisting when dead, or when the companion is aboard or
@@ -543,11 +541,11 @@ namespace TameCompanions
             float searchSq = search * search;
             Vector3 eye = me + Vector3.up * Mathf.Clamp(_c.Ability.Height * 0.8f, 0.5f, 3f);
             Vector3 leaderEye = leader != null ? leader.transform.position + Vector3.up * 1.6f : eye;
-            List<Character> all2 = Character.GetAllCharacters();
-            if (all2 == null) return best;
-            for (int i = 0; i < all2.Count; i++)
+            List<Character> characters = Character.GetAllCharacters();
+            if (characters == null) return best;
+            for (int i = 0; i < characters.Count; i++)
             {
-                Character x = all2[i];
+                Character x = characters[i];
                 // Keine Spieler als Ziel.
                 if (x == null || x == _c.Ch || x.IsPlayer()) continue;
                 float dSq = (x.transform.position - me).sqrMagnitude;
@@ -610,13 +608,13 @@ namespace TameCompanions
         private void Consider(Character x, Vector3 p, float factor, ref Character best, ref float bestScore)
         {
             if (x == null || x == best || x.IsDead()) return;
-            float d = Vector3.Distance(p, x.transform.position) * factor;
-            if (d >= bestScore) return;
+            float score = Vector3.Distance(p, x.transform.position) * factor;
+            if (score >= bestScore) return;
             string why;
             if (Blacklisted(x) || !BaseAI.IsEnemy(_c.Ch, x) || !CanEngage(x, out why, true)) return;
             if (!LineOfSight(x) && !Reachable(x)) return;
             best = x;
-            bestScore = d;
+            bestScore = score;
         }
 
         // Nur etwas, wenn das normale Heranfuehren fehlt oder festsitzt.
@@ -727,8 +725,8 @@ namespace TameCompanions
 
             Members.Clear();
             float annulus = 0f;
-            bool anyJoint = false;
-            float jointAng = 0f;
+            bool anyBlocker = false;
+            float blockerAng = 0f;
             for (int i = 0; i < peers.Count; i++)
             {
                 CompanionController o = peers[i];
@@ -747,20 +745,20 @@ namespace TameCompanions
                 if (isSelf) continue;
                 // A peer blocks the companion if it is nearer the target (ties broken by the lower
                 // StableKey), lies within r0 + 1, and its arc gap is under both body radii plus
-                // 0.25. jointAng keeps the angle of the blocker nearest in angle.
+                // 0.25. blockerAng keeps the angle of the blocker nearest in angle.
                 float dAng = Mathf.Abs(Mathf.DeltaAngle(toMe * Mathf.Rad2Deg, ang * Mathf.Rad2Deg)) * Mathf.Deg2Rad;
                 float arc = dAng * Mathf.Max(r0, Mathf.Min(myD, d));
                 // Zwei Körper in gleichem Abstand brauchen sonst denselben Slot.
                 bool closer = d < myD - 0.2f || (Mathf.Abs(d - myD) <= 0.2f && o.StableKey < _c.StableKey);
                 if (closer && arc < myR + o.BodyRadius + 0.25f && d <= r0 + 1f)
                 {
-                    if (!anyJoint || dAng < Mathf.Abs(Mathf.DeltaAngle(toMe * Mathf.Rad2Deg, jointAng * Mathf.Rad2Deg)) * Mathf.Deg2Rad)
-                        jointAng = ang;
-                    anyJoint = true;
+                    if (!anyBlocker || dAng < Mathf.Abs(Mathf.DeltaAngle(toMe * Mathf.Rad2Deg, blockerAng * Mathf.Rad2Deg)) * Mathf.Deg2Rad)
+                        blockerAng = ang;
+                    anyBlocker = true;
                 }
             }
             // With no blocker the companion keeps its direct approach and gets no slot.
-            if (!anyJoint || Members.Count < 2) return;
+            if (!anyBlocker || Members.Count < 2) return;
 
             int n = Members.Count;
             Group.Clear(); Group.AddRange(Members);
@@ -803,26 +801,26 @@ namespace TameCompanions
                 float k = al - i * step;
                 sx += Mathf.Cos(k); sy += Mathf.Sin(k);
             }
-            float center = Mathf.Atan2(sy, sx) + selfRank * step;
-            float offset = Mathf.DeltaAngle(toMe * Mathf.Rad2Deg, center * Mathf.Rad2Deg) * Mathf.Deg2Rad;
+            float slotAng = Mathf.Atan2(sy, sx) + selfRank * step;
+            float offset = Mathf.DeltaAngle(toMe * Mathf.Rad2Deg, slotAng * Mathf.Rad2Deg) * Mathf.Deg2Rad;
             // If the slot is less than 0.6 m of arc away, the companion is pushed to the side away
             // from the blocker, by at least minRing or its diameter plus 0.3 over r0.
             if (Mathf.Abs(offset) * r0 < 0.6f)
             {
-                float side = Mathf.DeltaAngle(jointAng * Mathf.Rad2Deg, toMe * Mathf.Rad2Deg) >= 0f ? 1f : -1f;
+                float side = Mathf.DeltaAngle(blockerAng * Mathf.Rad2Deg, toMe * Mathf.Rad2Deg) >= 0f ? 1f : -1f;
                 offset = side * Mathf.Max(minRing, (myR * 2f + 0.3f) / Mathf.Max(0.5f, r0));
             }
 
             // The move is limited to 1 rad per recompute. Large moves use an outer ring, one
             // diameter plus 0.3 m wider, so the path goes around neighbours.
-            float maxOff = Mathf.Clamp(offset, -1f, 1f);
+            float clampedOffset = Mathf.Clamp(offset, -1f, 1f);
             float radius = Mathf.Abs(offset) > 1.5f * minRing ? r0 + 2f * myR + 0.3f : r0;
             Vector3 chosen;
             // It tries the offset, then its mirror, then half the offset on the base ring; if none
             // is valid, no slot is set.
-            if (!ValidSlot(tc, toMe + maxOff, radius, out chosen)
-                && !ValidSlot(tc, toMe - maxOff, radius, out chosen)
-                && !ValidSlot(tc, toMe + maxOff * 0.5f, r0, out chosen)) return;
+            if (!ValidSlot(tc, toMe + clampedOffset, radius, out chosen)
+                && !ValidSlot(tc, toMe - clampedOffset, radius, out chosen)
+                && !ValidSlot(tc, toMe + clampedOffset * 0.5f, r0, out chosen)) return;
             Slot = chosen;
             SlotActive = true;
         }

@@ -63,9 +63,9 @@ namespace TameCompanions
             // With DefenseNonFollowers off, only tames whose Tameable is commandable take part in
             // defence.
             if (!Cfg.DefenseNonFollowers.Value && (c.Tm == null || !c.Tm.m_commandable)) return;
-            var ai2 = other.GetBaseAI() as MonsterAI;
-            if (ai2 == null) return;
-            var t = ai2.GetTargetCreature();
+            var otherAi = other.GetBaseAI() as MonsterAI;
+            if (otherAi == null) return;
+            var t = otherAi.GetTargetCreature();
             // Example: a wolf whose MonsterAI targets the owner becomes an enemy of the tame even
             // though the game treated the two as neutral.
             if (t != null && (t.IsPlayer() || t.IsTamed()))
@@ -427,12 +427,12 @@ namespace TameCompanions
             _next = Time.time + 1f;
             int n = Cfg.ColorCount;
             var ids = new List<long>();
-            var bySel = new Dictionary<long, int>();
+            var selById = new Dictionary<long, int>();
             foreach (var p in Player.GetAllPlayers())
             {
                 if (p == null) continue;
                 long id = p.GetPlayerID();
-                if (id == 0 || bySel.ContainsKey(id)) continue;
+                if (id == 0 || selById.ContainsKey(id)) continue;
                 int sel = -1;
                 // The local player's choice is read straight from config, so a change takes effect
                 // locally before it is published.
@@ -440,7 +440,7 @@ namespace TameCompanions
                 else { var nv = p.GetComponent<ZNetView>(); if (nv != null && nv.IsValid()) sel = nv.GetZDO().GetInt(Key, -1); }
                 // A selection outside 0..ColorCount-1 is treated as no choice.
                 if (sel < 0 || sel >= n) sel = -1;  
-                ids.Add(id); bySel[id] = sel;
+                ids.Add(id); selById[id] = sel;
             }
             // Sorting by id gives every client the same claimant lists in the same order.
             ids.Sort();
@@ -449,22 +449,22 @@ namespace TameCompanions
             var claimed = new SortedDictionary<int, List<long>>();
             foreach (var id in ids)
             {
-                int sel = bySel[id];
+                int sel = selById[id];
                 if (sel < 0) { noChoice.Add(id); continue; }
                 if (!claimed.TryGetValue(sel, out var l)) { l = new List<long>(); claimed[sel] = l; }
                 l.Add(id);
             }
             foreach (var kv in claimed)
             {
-                var L = kv.Value;
+                var claimants = kv.Value;
                 // The claimant with the lowest Mix(id, colour) wins. Example: players 5 and 9 both
                 // pick colour 2; whichever has the smaller Mix(id, 2) keeps 2, and the other joins
                 // noChoice.
-                long win = L[0]; ulong bw = Mix(win, kv.Key);
-                for (int i = 1; i < L.Count; i++) { ulong h = Mix(L[i], kv.Key); if (h < bw) { bw = h; win = L[i]; } }
-                foreach (var id in L)
+                long winner = claimants[0]; ulong bestMix = Mix(winner, kv.Key);
+                for (int i = 1; i < claimants.Count; i++) { ulong h = Mix(claimants[i], kv.Key); if (h < bestMix) { bestMix = h; winner = claimants[i]; } }
+                foreach (var id in claimants)
                 {
-                    if (id == win) assigned[id] = kv.Key;
+                    if (id == winner) assigned[id] = kv.Key;
                     else noChoice.Add(id);
                 }
             }
@@ -488,7 +488,7 @@ namespace TameCompanions
                     // Once the free colours run out, a player falls back to their own selection
                     // even if it is taken, or to 0 if they made none, so colours repeat when
                     // players outnumber ColorCount.
-                    int sel = bySel[id];
+                    int sel = selById[id];
                     assigned[id] = sel >= 0 ? sel : 0;  
                 }
             }
